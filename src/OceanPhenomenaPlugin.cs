@@ -14,7 +14,7 @@ namespace OceanPhenomena
     {
         private const string PluginGuid = "oceanphenomena.valheim";
         private const string PluginName = "NovaOceanExperience";
-        private const string PluginVersion = "0.5.4";
+        internal const string PluginVersion = "0.5.4";
 
         private ConfigEntry<bool> enabledSetting;
         private ConfigEntry<float> brightness;
@@ -167,9 +167,8 @@ namespace OceanPhenomena
             waterspouts = new WaterspoutSystem(
                 shader,
                 () => SelectManual(Phenomenon.Waterspout),
-                waterspoutRiders: null,
-                clearVortexWind: lightning.StopVortexWind,
-                updateVortexWind: lightning.UpdateVortexWind
+                stopWind: lightning.StopVortexWind,
+                playVortexWind: lightning.UpdateVortexWind
             );
             iceFog = new IceFog(shader, () => SelectManual(Phenomenon.IceFog));
             hail = new OceanHail(shader, () => SelectManual(Phenomenon.SeaHail));

@@ -45,8 +45,8 @@ internal sealed class WaterspoutVisual : System.IDisposable
         root = new GameObject("Ocean Phenomena - Waterspout") { hideFlags = HideFlags.HideAndDontSave };
         Object.DontDestroyOnLoad(root);
         root.SetActive(false);
-        fishShoal = new WaterspoutFlyingObjects(root.transform, collectible: false);
-        flyingDebris = new WaterspoutFlyingObjects(root.transform, collectible: true);
+        fishShoal = new WaterspoutFlyingObjects(root.transform, debris: false);
+        flyingDebris = new WaterspoutFlyingObjects(root.transform, debris: true);
         texture = CreateMistTexture();
         foamTexture = CreateFoamTexture();
         // Render queues order the transparent layers: foam at 3090 draws first, particle mist at
