@@ -128,6 +128,8 @@ public class ZRpc
                 if (closed || received.Count == 0) return;
                 call = received.Dequeue();
             }
+            // A call without a name means the other end has gone.
+            if (call.method == null) { Close(); return; }
             if (handlers.TryGetValue(call.method, out Action<ZRpc, ZPackage> handler)) handler(this, call.package);
         }
     }

@@ -1,6 +1,7 @@
 // The host: plays the game's part in real time (50 fixed steps a second of game time), loads the
 // plug-in, and runs one console command per line of standard input. `quit` or the end of input
-// destroys the plug-in and exits.
+// destroys the plug-in and exits. `--server PORT` runs a headless dedicated server listening on
+// 127.0.0.1:PORT; `--connect HOST:PORT` joins one as a client.
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
@@ -28,13 +29,20 @@ internal static class Program
                 case "--time": options.Time = double.Parse(value, CultureInfo.InvariantCulture); index++; break;
                 case "--timescale": timescale = float.Parse(value, CultureInfo.InvariantCulture); index++; break;
                 case "--key": options.Keys.Add(value); index++; break;
+                case "--server":
+                    options.Server = true;
+                    options.Listen = int.Parse(value, CultureInfo.InvariantCulture);
+                    index++;
+                    break;
+                case "--connect": options.Connect = value; index++; break;
                 default:
-                    Console.Error.WriteLine("Usage: Host [--at X,Z] [--time S] [--timescale N] [--key NAME]");
+                    Console.Error.WriteLine("Usage: Host [--at X,Z] [--time S] [--timescale N] [--key NAME] [--server PORT | --connect HOST:PORT]");
                     return 2;
             }
         }
 
         Session session = Session.Start(typeof(OceanPhenomena.OceanPhenomenaPlugin).Assembly, options);
+        if (session.Listener) Console.WriteLine("Listening on 127.0.0.1:" + session.Listener.Port);
         BlockingCollection<string> lines = new BlockingCollection<string>();
         Thread reader = new Thread(() =>
         {
