@@ -107,11 +107,10 @@ public class EffectList
     }
 }
 
-/// <summary>A building piece or ship hull: health, damage and destruction.</summary>
-public class WearNTear : MonoBehaviour
+/// <summary>Health, damage and destruction, shared by WearNTear and Destructible.</summary>
+public abstract class Breakable : MonoBehaviour
 {
     public float m_health = 1000f;
-    public GameObject[] m_fragmentRoots;
     public EffectList m_destroyedEffect = new EffectList();
     public Action m_onDestroyed;
     private float healthLeft = float.NaN;
@@ -128,24 +127,14 @@ public class WearNTear : MonoBehaviour
     }
 }
 
-public class Destructible : MonoBehaviour
+/// <summary>A building piece or ship hull.</summary>
+public class WearNTear : Breakable
 {
-    public float m_health = 1f;
-    public EffectList m_destroyedEffect = new EffectList();
-    public Action m_onDestroyed;
-    private float healthLeft = float.NaN;
-
-    public float GetHealth() { return float.IsNaN(healthLeft) ? m_health : healthLeft; }
-
-    public void Damage(HitData hit)
-    {
-        healthLeft = GetHealth() - hit.GetTotalDamage();
-        if (healthLeft > 0f) return;
-        m_onDestroyed?.Invoke();
-        m_destroyedEffect.Create(transform.position, transform.rotation);
-        Destroy(gameObject);
-    }
+    public GameObject[] m_fragmentRoots;
 }
+
+/// <summary>A destructible object.</summary>
+public class Destructible : Breakable { }
 
 /// <summary>Flying fragments of a destroyed piece, removed together.</summary>
 public class Gibber : MonoBehaviour
