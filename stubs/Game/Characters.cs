@@ -34,7 +34,6 @@ public class Character : MonoBehaviour, IMonoUpdater
 {
     public static readonly List<Character> Characters = new List<Character>();
     public float m_health = 100f;
-    public float m_maxHealth = 100f;
     protected ZNetView m_nview;
     protected Rigidbody m_body;
     protected ZSyncAnimation m_zanim;

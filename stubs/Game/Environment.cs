@@ -79,12 +79,10 @@ public class EnvSetup
     public bool m_isFreezing;
     public bool m_isFreezingAtNight;
     public bool m_isCold;
-    public bool m_isColdAtNight;
     public Color m_fogColorNight, m_fogColorMorning, m_fogColorDay, m_fogColorEvening;
     public Color m_fogColorSunNight, m_fogColorSunMorning, m_fogColorSunDay, m_fogColorSunEvening;
     public float m_fogDensityNight = 0.01f, m_fogDensityMorning = 0.01f, m_fogDensityDay = 0.01f, m_fogDensityEvening = 0.01f;
     public float m_lightIntensityDay = 1.2f;
-    public float m_lightIntensityNight;
     public float m_windMin;
     public float m_windMax = 1f;
     public float m_rainCloudAlpha;

@@ -214,7 +214,6 @@ public class ZDO
 
     public Vector3 GetPosition() { return m_position; }
     public void SetPosition(Vector3 position) { m_position = position; }
-    public long GetOwner() { return m_owner; }
 
     public void Set(string name, Vector3 value) { values[name] = value; }
     public void Set(string name, int value) { values[name] = value; }

@@ -6,7 +6,6 @@ namespace UnityEngine
     public class Camera : Behaviour
     {
         public float farClipPlane { get; set; } = 1000f;
-        public float fieldOfView { get; set; } = 65f;
 
         public static Camera main
         {

@@ -65,7 +65,6 @@ namespace UnityEngine
             if (isActiveAndEnabled) Call("OnEnable");
         }
 
-        internal bool Has(string method) { return Find(GetType(), method) != null; }
 
         internal void Call(string method)
         {
@@ -88,7 +87,6 @@ namespace UnityEngine
 
         public void CancelInvoke(string methodName) { invokes.RemoveAll(item => item.method == methodName); }
 
-        public bool IsInvoking(string methodName) { return invokes.Exists(item => item.method == methodName); }
 
         internal void RunInvokes()
         {

@@ -116,12 +116,6 @@ namespace UnityEngine
             SetIndices(triangles.ToArray(), submesh, calculateBounds);
         }
 
-        public int[] GetTriangles(int submesh)
-        {
-            if (submesh < 0 || submesh >= subMeshes.Count) { Debug.LogError("Failed getting triangles. Submesh index is out of bounds."); return new int[0]; }
-            return (int[])subMeshes[submesh].Clone();
-        }
-
         public SubMeshDescriptor GetSubMesh(int index)
         {
             if (index < 0 || index >= subMeshes.Count) throw new IndexOutOfRangeException("Specified sub mesh is out of range. Must be greater or equal to 0 and less than subMeshCount.");

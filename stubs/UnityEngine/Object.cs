@@ -49,7 +49,6 @@ namespace UnityEngine
             if (target) target.OnDestroyObject();
         }
 
-        public static void DestroyImmediate(Object target) { Destroy(target); }
 
         // There is one scene and no scene loads, so every object already survives them.
         public static void DontDestroyOnLoad(Object target) { }
@@ -89,10 +88,6 @@ namespace UnityEngine
                 .Where(item => item is not Behaviour behaviour || behaviour.enabled).ToArray();
         }
 
-        public static T FindFirstObjectByType<T>() where T : Object
-        {
-            return FindObjectsByType<T>(FindObjectsSortMode.None).FirstOrDefault();
-        }
     }
 
     public enum FindObjectsSortMode { None, InstanceID }

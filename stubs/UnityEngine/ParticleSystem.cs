@@ -37,7 +37,6 @@ namespace UnityEngine
         public ShapeModule shape { get { return new ShapeModule(this); } }
 
         public bool isPlaying { get { return playing; } }
-        public int particleCount { get { Advance(); return count; } }
 
         public void Play() { Play(true); }
 
@@ -81,14 +80,6 @@ namespace UnityEngine
             count = Math.Max(0, Math.Min(Math.Min(size, particles.Length), maxParticles));
             this.particles = new Particle[count];
             Array.Copy(particles, this.particles, count);
-        }
-
-        public int GetParticles(Particle[] particles)
-        {
-            Advance();
-            int copied = Math.Min(count, particles.Length);
-            Array.Copy(this.particles, particles, copied);
-            return copied;
         }
 
         private IEnumerable<ParticleSystem> Systems(bool withChildren)

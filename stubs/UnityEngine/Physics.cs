@@ -92,6 +92,5 @@ namespace UnityEngine
 
         public static int NameToLayer(string layerName) { return System.Array.IndexOf(Names, layerName); }
 
-        public static string LayerToName(int layer) { return layer >= 0 && layer < Names.Length ? Names[layer] : ""; }
     }
 }

@@ -134,15 +134,6 @@ namespace UnityEngine
             return new AnimationCurve(new[] { timeStart, timeEnd }, new[] { valueStart, valueEnd });
         }
 
-        public float Evaluate(float time)
-        {
-            if (times.Length == 0) return 0f;
-            if (time <= times[0]) return values[0];
-            for (int index = 1; index < times.Length; index++)
-                if (time <= times[index])
-                    return Mathf.Lerp(values[index - 1], values[index], Mathf.InverseLerp(times[index - 1], times[index], time));
-            return values[values.Length - 1];
-        }
     }
 
     public struct LOD
@@ -163,6 +154,5 @@ namespace UnityEngine
 
         public LOD[] GetLODs() { return (LOD[])lods.Clone(); }
 
-        public void SetLODs(LOD[] lods) { this.lods = (LOD[])lods.Clone(); }
     }
 }

@@ -53,12 +53,6 @@ namespace UnityEngine
             pixels = (Color32[])colors.Clone();
         }
 
-        public Color32[] GetPixels32()
-        {
-            if (!isReadable) { Debug.LogError("Texture '" + name + "' is not readable, the texture memory can not be accessed from scripts."); return new Color32[0]; }
-            return (Color32[])pixels.Clone();
-        }
-
         // There is no GPU copy to upload to; makeNoLongerReadable drops the CPU copy as the engine does.
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
         {
