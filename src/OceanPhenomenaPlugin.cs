@@ -215,8 +215,10 @@ namespace OceanPhenomena
                             {
                                 active = Phenomenon.None;
                                 // Turning the breeze off while it is the active event costs the
-                                // normal 600 s cooldown.
+                                // normal 600 s cooldown, and releases the shared breeze this player
+                                // issued, so it is not applied again.
                                 cooldownUntil = ZNet.instance.GetTimeSeconds() + 600.0;
+                                if (manualIssuer) { multiplayer.StopManual(); manualIssuer = false; }
                             }
                             arguments.Context.AddString("Azure Breeze off.");
                             break;

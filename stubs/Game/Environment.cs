@@ -173,11 +173,11 @@ public class WorldGenerator
 
     public WorldGenerator(float waterLevel) { this.waterLevel = waterLevel; }
 
-    /// <summary>About 45 m above the water at the origin, sloping to 60 m below it from 400 m out.</summary>
+    /// <summary>45 m above the water within 300 m of the origin, sloping to 60 m below it from 700 m out.</summary>
     public float GetHeight(Vector3 point)
     {
         float distance = Mathf.Sqrt(point.x * point.x + point.z * point.z);
-        float slope = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(80f, 400f, distance));
+        float slope = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(300f, 700f, distance));
         return waterLevel + Mathf.Lerp(45f, -60f, slope);
     }
 

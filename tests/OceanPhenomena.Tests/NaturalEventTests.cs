@@ -33,7 +33,7 @@ namespace OceanPhenomena.Tests
         [Fact]
         public void NoNaturalEventComesNearTheIslandOrWithEveryKindSwitchedOff()
         {
-            Start(new SessionOptions { At = new Vector2(300f, 0f), Time = 700.0 }, OnlyIceFog);
+            Start(new SessionOptions { At = new Vector2(520f, 0f), Time = 700.0 }, OnlyIceFog);
             Game.Ship.m_sailSpeed = Game.Ship.m_turnRate = 0f;
             Assert.Null(SailUntilEvent(1800f));
             Start(new SessionOptions { Time = 700.0 }, "[Bioluminescence]\nEnabled = false\n" + OnlyIceFog.Replace("[IceFog]\nNaturalSpawns = true", "[IceFog]\nNaturalSpawns = false"));

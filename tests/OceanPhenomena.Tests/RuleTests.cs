@@ -95,7 +95,7 @@ namespace OceanPhenomena.Tests
         [Fact]
         public void StormBoltsNearTheShoreStrikeOnlyOpenWaterAroundTheStorm()
         {
-            Start(new SessionOptions { At = new Vector2(300f, 0f) });
+            Start(new SessionOptions { At = new Vector2(560f, 0f) });
             Vector3 anchor = Game.Ship.transform.position;
             Game.Type("ocean_storm start");
             LineRenderer bolt = Resources.FindObjectsOfTypeAll<LineRenderer>().First(line => line.positionCount == 19);
