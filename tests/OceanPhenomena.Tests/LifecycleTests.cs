@@ -34,7 +34,7 @@ namespace OceanPhenomena.Tests
         public void QuittingPutsTheWeatherAndTheWaterMeshesBack()
         {
             Start();
-            MeshFilter[] water = Resources.FindObjectsOfTypeAll<MeshFilter>().Where(filter => filter.gameObject.name == "WaterSurface").ToArray();
+            MeshFilter[] water = WaterFilters();
             Mesh[] original = water.Select(filter => filter.sharedMesh).ToArray();
             int environments = Game.Environment.m_environments.Count;
             Game.Type("ocean_storm start");

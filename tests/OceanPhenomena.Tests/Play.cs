@@ -1,8 +1,10 @@
 using System;
 using System.IO;
+using System.Linq;
 using BepInEx;
 using GameHost;
 using OceanPhenomena;
+using UnityEngine;
 
 namespace OceanPhenomena.Tests
 {
@@ -25,5 +27,18 @@ namespace OceanPhenomena.Tests
         }
 
         public void Dispose() { Game?.Quit(); }
+
+        /// <summary>The surface filters of the world's water tiles.</summary>
+        protected static MeshFilter[] WaterFilters()
+        {
+            return Resources.FindObjectsOfTypeAll<MeshFilter>().Where(filter => filter.gameObject.name == "WaterSurface").ToArray();
+        }
+
+        /// <summary>The water level at a point, as floating things find it.</summary>
+        protected static float Level(Vector3 point)
+        {
+            WaterVolume volume = null;
+            return Floating.GetWaterLevel(point, ref volume);
+        }
     }
 }

@@ -15,17 +15,6 @@ namespace OceanPhenomena.Tests
             return Resources.FindObjectsOfTypeAll<Light>().Single(light => light.gameObject.name == "PerfectOceanExperience ocean lightning").gameObject;
         }
 
-        private static MeshFilter[] WaterFilters()
-        {
-            return Resources.FindObjectsOfTypeAll<MeshFilter>().Where(filter => filter.gameObject.name == "WaterSurface").ToArray();
-        }
-
-        private static float Level(Vector3 point)
-        {
-            WaterVolume volume = null;
-            return Floating.GetWaterLevel(point, ref volume);
-        }
-
         [Fact]
         public void StartBringsStormWeatherSwellAndBoltsAfterTwelveSeconds_StopEndsIt()
         {

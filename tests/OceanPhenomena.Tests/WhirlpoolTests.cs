@@ -8,23 +8,11 @@ namespace OceanPhenomena.Tests
 {
     public class WhirlpoolTests : Play
     {
-        private static Dictionary<MeshFilter, Mesh> WaterMeshes()
-        {
-            return Resources.FindObjectsOfTypeAll<MeshFilter>().Where(filter => filter.gameObject.name == "WaterSurface")
-                .ToDictionary(filter => filter, filter => filter.sharedMesh);
-        }
-
-        private static float Level(Vector3 point)
-        {
-            WaterVolume volume = null;
-            return Floating.GetWaterLevel(point, ref volume);
-        }
-
         [Fact]
         public void StartBendsTheWaterIntoAFunnelThatFloatingFollowsAndThatPullsTheShip_StopPutsTheWaterBack()
         {
             Start();
-            Dictionary<MeshFilter, Mesh> original = WaterMeshes();
+            Dictionary<MeshFilter, Mesh> original = WaterFilters().ToDictionary(filter => filter, filter => filter.sharedMesh);
             Assert.StartsWith("Whirlpool ", Assert.Single(Game.Type("ocean_whirlpool start")));
             Game.Run(6f);
 
@@ -60,7 +48,7 @@ namespace OceanPhenomena.Tests
         public void NearTheIslandNoWhirlpoolStartsAndTheWaterIsLeftAlone()
         {
             Start(new SessionOptions { At = new Vector2(120f, 0f) });
-            Dictionary<MeshFilter, Mesh> original = WaterMeshes();
+            Dictionary<MeshFilter, Mesh> original = WaterFilters().ToDictionary(filter => filter, filter => filter.sharedMesh);
             Assert.Equal(new[] { "Not enough open water within 104 m. Try farther from shore." }, Game.Type("ocean_whirlpool start"));
             Game.Run(2f);
             Assert.All(original, pair => Assert.Same(pair.Value, pair.Key.sharedMesh));
