@@ -30,7 +30,7 @@ internal sealed class OceanMirage : IDisposable
     private Vector3 origin, velocity;
     private float closest = float.PositiveInfinity;
     private float heatIntensity;
-    private bool shipActive, manualShipAttempted, active;
+    private bool shipActive, manualShipAttempted, active, scheduledWindow;
     private bool sharedPlacement;
     private Vector3 sharedObserver, sharedHeading;
     private int sharedSeed;
@@ -118,7 +118,8 @@ internal sealed class OceanMirage : IDisposable
             if (TryPlaceShip(player, ship, seaLevel, now))
             {
                 if (manual) manualShipAttempted = true;
-                else lastNaturalShipDay = day;
+                // A scheduled or shared window's ship is also the day's natural ship.
+                if (!manual || scheduledWindow) lastNaturalShipDay = day;
             }
         }
         // started can lie EntryDelay in the future, so the ship waits before appearing.
@@ -179,6 +180,7 @@ internal sealed class OceanMirage : IDisposable
         // clamped to 140.
         float remaining = (LatestTod - environment.GetDayFraction()) * environment.m_dayLengthSec;
         manualUntil = Time.time + Mathf.Clamp(remaining, 0f, ManualDuration);
+        scheduledWindow = true;
     }
 
     /// <summary>Starts a ship placed from a shared observer, heading and seed so
@@ -262,6 +264,7 @@ internal sealed class OceanMirage : IDisposable
         active = false;
         shipActive = false;
         manualShipAttempted = false;
+        scheduledWindow = false;
         sharedPlacement = false;
         sharedElapsed = 0f;
         manualUntil = 0f;

@@ -95,7 +95,7 @@ internal sealed class OceanMultiplayer
 
   private void ReceiveState(long sender, ZPackage package)
   {
-    if (!ZNet.instance || ZNet.instance.IsServer() || world is null) return;
+    if (!ZNet.instance || ZNet.instance.IsServer() || world is null || sender != ZRoutedRpc.instance?.GetServerPeerID()) return;
     try
     {
       OceanEventState received = OceanEventState.Deserialize(package);

@@ -173,6 +173,7 @@ public sealed class OceanPhenomenaPlugin : BaseUnityPlugin
         {
             active = Phenomenon.None;
             cooldownUntil = now + 600d;
+            manualPending = false;
         }
         // A manual choice is broadcast only after its first draw has kept it active. When the
         // issuer's event ends, their manual broadcast is withdrawn.

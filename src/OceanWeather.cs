@@ -58,11 +58,11 @@ internal sealed class OceanWeather
         }
         if (applied != null && environment.m_debugEnv != applied)
         {
-            // Another explicit debug or weather choice replaced ours; remember
-            // it as the value to restore later.
+            // Another explicit debug or weather choice replaced ours; leave it
+            // in place until the weather goes back to natural.
             applied = null;
             previous = environment.m_debugEnv;
-            yielded = false;
+            yielded = true;
         }
         if (yielded) return;
 

@@ -333,7 +333,7 @@ sealed class WaterspoutVisual:IDisposable
    float filament=.62f*Mathf.PerlinNoise(8.6f+v*4.4f,5.8f+u*5.7f)+
     .38f*Mathf.PerlinNoise(22.4f+v*12,13.2f+u*14);
    float alpha=radial*radial*Mathf.SmoothStep(.22f,1f,filament);
-   pixels[x*TextureSize+y]=new Color32(255,255,255,(byte)(alpha*255));
+   pixels[y*TextureSize+x]=new Color32(255,255,255,(byte)(alpha*255));
   }
   // Apply with true drops the CPU copy, so the pixels cannot be read or edited afterwards.
   result.SetPixels32(pixels);result.Apply(false,true);return result;

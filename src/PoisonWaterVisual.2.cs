@@ -114,7 +114,7 @@ void DrawBubbles(Vector3 center,Vector3 side,Vector3 right,Vector3 up,float age,
 			for(int lane=0;lane<3;lane++){
 				// Lanes are staggered by .105 of the cycle. Below .42 a bubble rises, from .42 to
 				// .65 it pops into a ripple, and past that nothing is drawn.
-				float life=cycle+lane*.105f;if(life>=.65f){continue;}float t=Mathf.Clamp01(life/.42f);Vector3 point=local+side*((lane-1)*(.43f+h*.46f));
+				float life=Mathf.Repeat(cycle+lane*.105f,1f);if(life>=.65f){continue;}float t=Mathf.Clamp01(life/.42f);Vector3 point=local+side*((lane-1)*(.43f+h*.46f));
 				if(life<.42f){
 					point.y+=Mathf.Lerp(-.24f,.68f+h*.32f,t);float size=.13f+.13f*h+.09f*lane;
 					Color color=new Color(.68f,.70f,.36f,strength*Mathf.Sin(t*Mathf.PI)*.78f);Quad(point,right*size,up*size,color,Bubble);

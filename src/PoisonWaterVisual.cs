@@ -282,7 +282,7 @@ internal sealed class PoisonWaterVisual: IDisposable
                     // is below 0.42, then spreads as a ring until 0.65, and is hidden for the rest
                     // of the cycle. A cycle lasts 1 / (0.16 + 0.13 * randomPhase) units of age,
                     // e.g. 6.25 at randomPhase 0.
-                    float local = phase + column * 0.105f;
+                    float local = Mathf.Repeat(phase + column * 0.105f, 1f);
                     if (local >= 0.65f) {
                         continue;
                     }

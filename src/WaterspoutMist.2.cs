@@ -26,7 +26,7 @@ namespace OceanPhenomena
             system = gameObject.AddComponent<ParticleSystem>();
             ParticleSystem.MainModule mainModule = system.main;
             mainModule.playOnAwake = false;
-            mainModule.simulationSpace = ParticleSystemSimulationSpace.World;
+            mainModule.simulationSpace = ParticleSystemSimulationSpace.Local;
             mainModule.maxParticles = Count;
             ParticleSystem.EmissionModule emissionModule = system.emission;
             emissionModule.enabled = false;

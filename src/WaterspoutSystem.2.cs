@@ -171,6 +171,7 @@ namespace OceanPhenomena
             SyncWorld(currentWorld);
             double now = network.GetTimeSeconds();
             if (preview.HasValue && now >= preview.Value.Start + Duration) preview = null;
+            if (scheduledRain.HasValue && now >= scheduledRain.Value + RainDuration) scheduledRain = null;
             Vector3 observer = localShip ? localShip.transform.position : player.transform.position;
             long cycle = (long)Math.Floor(now / CycleSeconds);
             double start = scheduledRain ?? (naturalEnabled

@@ -103,6 +103,8 @@ internal sealed class WaterspoutSystem : IDisposable
         var now = network.GetTimeSeconds();
         if (preview.HasValue && now >= preview.Value.Start + Duration)
             preview = null;
+        if (scheduledRain.HasValue && now >= scheduledRain.Value + RainDuration)
+            scheduledRain = null;
 
         var observer = localShip ? localShip.transform.position : player.transform.position;
         var cycle = (long)Math.Floor(now / CycleSeconds);

@@ -249,6 +249,10 @@ namespace OceanPhenomena
                 {
                     DrawFoam(center, depth, age, spin, strength);
                 }
+                else
+                {
+                    foamObject.SetActive(false);
+                }
             }
             return centered;
         }
@@ -499,16 +503,16 @@ namespace OceanPhenomena
         static void Remove(Tile tile)
         {
             // Puts the source back only if the filter still holds our copy; a mesh set elsewhere
-            // is left in place.
+            // is left in place. The captured block is put back either way.
             if (tile.Filter && tile.Filter.sharedMesh == tile.Surface)
             {
                 tile.Filter.sharedMesh = tile.Source;
-                if (tile.Renderer)
-                {
-                    // An empty captured block is restored as null, which removes the override.
-                    tile.Renderer.SetPropertyBlock(tile.OriginalProperties.isEmpty ? null
-                        : tile.OriginalProperties);
-                }
+            }
+            if (tile.Renderer)
+            {
+                // An empty captured block is restored as null, which removes the override.
+                tile.Renderer.SetPropertyBlock(tile.OriginalProperties.isEmpty ? null
+                    : tile.OriginalProperties);
             }
             Object.Destroy(tile.Surface);
         }

@@ -167,6 +167,7 @@ namespace OceanPhenomena
             foreach (var renderer in removed) tiles.Remove(renderer);
             if (!changed) Clear();
             else if (strength > 0f) DrawFoam(center, depth, age, spin, strength);
+            else foamObject.SetActive(false);
             return changed;
         }
         public static float BaseLevel(WaterVolume volume)
@@ -357,14 +358,13 @@ namespace OceanPhenomena
         }
         static void Remove(Tile tile)
         {
-            // Restore only if our copy is still shown. If the game swapped the mesh, its mesh is
-            // kept. An empty original block is restored as null to clear overrides.
+            // Restore the mesh only if our copy is still shown. If the game swapped the mesh, its
+            // mesh is kept. The original block is restored either way, an empty one as null to
+            // clear overrides.
             if (tile.Filter && tile.Filter.sharedMesh == tile.Surface)
-            {
                 tile.Filter.sharedMesh = tile.Source;
-                if (tile.Renderer)
-                    tile.Renderer.SetPropertyBlock(tile.OriginalProperties.isEmpty ? null : tile.OriginalProperties);
-            }
+            if (tile.Renderer)
+                tile.Renderer.SetPropertyBlock(tile.OriginalProperties.isEmpty ? null : tile.OriginalProperties);
             // Our copy is destroyed whether or not it was still shown.
             UnityEngine.Object.Destroy(tile.Surface);
         }

@@ -82,6 +82,7 @@ namespace OceanPhenomena.Tests
             Game.Run(2f);
             Game.Environment.m_debugEnv = "ThunderStorm";
             Game.Run(1f);
+            Assert.Equal("ThunderStorm", Game.Environment.m_debugEnv);
             Game.Type("ocean_tornado stop");
             Game.Run(1f);
             Assert.Equal("ThunderStorm", Game.Environment.m_debugEnv);

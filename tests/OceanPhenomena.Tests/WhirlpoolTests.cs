@@ -24,6 +24,11 @@ namespace OceanPhenomena.Tests
             Assert.Contains(bent, filter => filter.sharedMesh.vertices.Any(vertex => filter.transform.TransformPoint(vertex).y < Session.WaterLevel - 4f));
             Assert.True(Level(center) < Session.WaterLevel - 4f);
             Assert.InRange(Level(center + new Vector3(60f, 0f, 0f)), Session.WaterLevel - 0.5f, Session.WaterLevel + 0.5f);
+            // The game puts a bent tile's own mesh back meanwhile; the whirlpool takes the tile again.
+            MeshFilter swapped = bent[0];
+            swapped.sharedMesh = original[swapped];
+            Game.Run(0.5f);
+            Assert.NotSame(original[swapped], swapped.sharedMesh);
 
             // A ship 15 m to the side of the centre, heading across it, is drawn toward it.
             Transform hull = Game.Ship.transform;
@@ -42,6 +47,9 @@ namespace OceanPhenomena.Tests
             Assert.All(original, pair => Assert.Same(pair.Value, pair.Key.sharedMesh));
             Assert.False(foam.activeInHierarchy);
             Assert.InRange(Level(center), Session.WaterLevel - 0.5f, Session.WaterLevel + 0.5f);
+            // Every tile gets its global wind back, the swapped one too.
+            MaterialPropertyBlock block = new MaterialPropertyBlock();
+            Assert.All(original.Keys, filter => { filter.GetComponent<MeshRenderer>().GetPropertyBlock(block); Assert.True(block.isEmpty); });
         }
 
         [Fact]
