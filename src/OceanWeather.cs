@@ -61,7 +61,6 @@ internal sealed class OceanWeather
             // Another explicit debug or weather choice replaced ours; leave it
             // in place until the weather goes back to natural.
             applied = null;
-            previous = environment.m_debugEnv;
             yielded = true;
         }
         if (yielded) return;
