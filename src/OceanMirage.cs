@@ -118,7 +118,7 @@ internal sealed class OceanMirage : IDisposable {
         // Only the world id and day decide this, so the same inputs always give the same schedule.
         uint worldSeed = unchecked((uint)worldId ^ (uint)(worldId >> 32) ^
             (uint)(day * unchecked((int)0x9E3779B9)) ^ 0xAC4C1B51u);
-        float startsAt = 0.50f + OceanGlow.UnitHash(worldSeed ^ 0x85EBCA6Bu) * 0.055f;
+        float startsAt = EarliestTod + OceanGlow.UnitHash(worldSeed ^ 0x85EBCA6Bu) * 0.055f;
         // About half of all days qualify. The start lands between 0.50 and 0.555 of the day and
         // runs until 0.63.
         return OceanGlow.UnitHash(worldSeed) < 0.50f && tod >= startsAt;

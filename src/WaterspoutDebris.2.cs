@@ -92,7 +92,7 @@ namespace OceanPhenomena
                 }
                 float t = Mathf.Clamp01(elapsed / RiseTime);
                 // The height curve runs to 150 over RiseTime. At t = 0.5 the height is about 70.
-                float y = 150f * Mathf.Pow(t, 1.1f);
+                float y = WaterspoutVisual.FunnelHeight * Mathf.Pow(t, 1.1f);
                 float beltRadius = WaterspoutVisual.FunnelRadius(y) * item.RadiusScale;
                 float angle = item.Phase + direction * elapsed * 1.35f;
                 Vector3 outward = new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle));

@@ -104,7 +104,7 @@ internal sealed class WaterspoutDebris
             }
             float t = Mathf.Clamp01(life / RiseTime);
             // Height reaches 150 m at 16 s. At 8 s, t = 0.5 gives about 70 m.
-            float height = 150f * Mathf.Pow(t, 1.1f);
+            float height = WaterspoutVisual.FunnelHeight * Mathf.Pow(t, 1.1f);
             // The orbit rate is 0.18 × 11.25 = 2.025 rad/s, with direction from the seed parity.
             float angle = fragment.Phase + sense * life * 0.18f * 11.25f;
             float swirl = WaterspoutVisual.FunnelRadius(height) *

@@ -62,7 +62,7 @@ internal sealed class WaterspoutFlyingObjects
             // Progress runs from 0.45 s to lifetime - 0.7 s, e.g. 0.45 to 15.7 s for fish. The
             // 1.13 exponent slows the early climb from -1.65 to 150.
             float life = Mathf.InverseLerp(.45f, lifetime - .7f, local);
-            float height = Mathf.Lerp(-1.65f, 150f, Mathf.Pow(life, 1.13f));
+            float height = Mathf.Lerp(-1.65f, WaterspoutVisual.FunnelHeight, Mathf.Pow(life, 1.13f));
             float angle = phase + unit * Mathf.PI * 2f + spin * local * (2.5f + .45f * unit);
             // Height starts below zero, so it is clamped before sampling the funnel.
             float funnel = WaterspoutVisual.FunnelRadius(Mathf.Max(0f, height));

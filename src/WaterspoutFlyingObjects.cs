@@ -53,7 +53,7 @@ internal sealed class WaterspoutFlyingObjects {
             // Climb stays at 0 until 0.45 s, then reaches 1 at lifetime - 0.7 s. Height goes from
             // -1.65 up to 150.
             float climb = Mathf.InverseLerp(0.45f, lifetime - 0.7f, life);
-            float heightValue = Mathf.Lerp(-1.65f, 150f, Mathf.Pow(climb, 1.13f));
+            float heightValue = Mathf.Lerp(-1.65f, WaterspoutVisual.FunnelHeight, Mathf.Pow(climb, 1.13f));
             float angle = phase + variation * Mathf.PI * 2f + spin * life * (3.75f + variation * 0.675f);
             // Over the first 3 s, the item eases from a wide 11 to 17 ring in to the funnel radius
             // at its height.

@@ -62,7 +62,7 @@ namespace OceanPhenomena
         {
             UseMistlandsMaterial();
             if (!system.isPlaying) system.Play(false);
-            float height = 150f;
+            float height = WaterspoutVisual.FunnelHeight;
             for (int i = 0; i < particles.Length; i++)
             {
                 Puff puff = puffs[i];

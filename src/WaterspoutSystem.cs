@@ -572,7 +572,7 @@ internal sealed class WaterspoutRiders
             previousSpeed = animator.speed;
             caughtAt = age;
             // First damage comes 1 s after capture, then 5 per second.
-            nextDamageAt = age + 1f;
+            nextDamageAt = age + DamageInterval;
             initialAltitude = relative.y;
             initialRadius = Mathf.Sqrt(horizontalSqr);
             initialAngle = Mathf.Atan2(relative.z, relative.x);

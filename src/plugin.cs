@@ -476,7 +476,7 @@ namespace OceanPhenomena
                 {
                     Vector3 offset = HorizontalOffset(ship.transform.position);
                     float sqrDistance = offset.sqrMagnitude;
-                    if (sqrDistance >= 38f * 38f ||
+                    if (sqrDistance >= CurrentRadius * CurrentRadius ||
                         Mathf.Abs(ship.transform.position.y - center.y) > 16f)
                         continue;
                     var body = ship.GetComponent<Rigidbody>();
@@ -580,14 +580,14 @@ namespace OceanPhenomena
         static float GetAvailableDepth(WorldGenerator generator, Vector3 center)
         {
             // Capped at 12 m, the funnel's full Depth, and kept 2.5 m off the seabed.
-            float available = Mathf.Min(12f,
+            float available = Mathf.Min(WhirlpoolSurface.Depth,
                 center.y - generator.GetHeight(center) - SeabedClearance);
             if (available < MinimumDepth) return 0f;
             foreach (float radius in DepthSampleRadii)
             {
                 // This equals the sin² edge factor in Displacement. The .19 factor covers its
                 // largest ripple, .16 × (1 + .18).
-                float age = Mathf.Sin(radius / 28f * Mathf.PI);
+                float age = Mathf.Sin(radius / WhirlpoolSurface.Radius * Mathf.PI);
                 float field = WhirlpoolSurface.Depression(radius * radius, 1f) +
                     .19f * age * age;
                 for (int step = 0; step < 12; ++step)
@@ -600,7 +600,7 @@ namespace OceanPhenomena
                     // A ring point whose water cannot hold a 4 m funnel rejects the site.
                     // Otherwise depth is limited to what that point allows: at 8 m, field ≈ .83,
                     // so 9 m of water caps the depth near 10.9 m.
-                    if (ocean < field * 4f || ocean < 0f) return 0f;
+                    if (ocean < field * MinimumDepth || ocean < 0f) return 0f;
                     if (field > 0f) available = Mathf.Min(available, ocean / field);
                 }
             }

@@ -28,7 +28,7 @@ namespace OceanPhenomena.Tests
             Start();
             OceanMultiplayer sync = new OceanMultiplayer(new ManualLogSource("test"));
             sync.Update(ZNet.World, Game.Network);
-            Vector3 sea = new Vector3(1000f, 30f, 0f);
+            Vector3 sea = new Vector3(1000f, Session.WaterLevel, 0f);
             OceanEventState Event(int kind, bool manual, Vector3 anchor) => new OceanEventState { Kind = kind, Manual = manual, WorldId = ZNet.World.m_uid, Anchor = anchor };
 
             sync.Publish(Event(5, false, sea));

@@ -56,9 +56,9 @@ namespace OceanPhenomena.Tests
         {
             Start();
             Dictionary<MeshFilter, Mesh> original = WaterFilters().ToDictionary(filter => filter, filter => filter.sharedMesh);
-            WaterVolume raised = WaterVolume.Instances.First(volume => volume.transform.position == new Vector3(1024f, 30f, 64f));
+            WaterVolume raised = WaterVolume.Instances.First(volume => volume.transform.position == new Vector3(1024f, Session.WaterLevel, 64f));
             raised.m_surfaceOffset = 5f;
-            Vector3 observer = new Vector3(1024f, 30f, 0f);
+            Vector3 observer = new Vector3(1024f, Session.WaterLevel, 0f);
             float[] calm = Enumerable.Range(0, 20).Select(step => Level(observer + new Vector3(step * 3f, 0f, 0f))).ToArray();
             StormSwell swell = new StormSwell();
             try
