@@ -141,8 +141,8 @@ namespace OceanPhenomena
         private void ResolveShipStrike(double now)
         {
             shipStrikeAt = double.PositiveInfinity;
-            GameObject prefab = ZNetScene.instance ? ZNetScene.instance.FindInstance(state.LightningTarget) : null;
-            Ship ship = prefab ? prefab.GetComponent<Ship>() : null;
+            GameObject shipObject = ZNetScene.instance ? ZNetScene.instance.FindInstance(state.LightningTarget) : null;
+            Ship ship = shipObject ? shipObject.GetComponent<Ship>() : null;
             if (!ship || !ZoneSystem.instance || Mathf.Abs(ship.transform.position.y - ZoneSystem.instance.m_waterLevel) > 9.0f || Utils.DistanceXZ(ship.transform.position, state.Anchor) > 650.0f) return;
             WearNTear wear = ship.GetComponent<WearNTear>();
             Destructible fallback = ship.GetComponent<Destructible>();

@@ -54,7 +54,7 @@ public sealed class OceanPhenomenaPlugin : BaseUnityPlugin
     /// <summary>
     /// NaN marks that no check has run yet.
     /// </summary>
-    private double lastCheckFrame = double.NaN;
+    private double lastCheckTime = double.NaN;
     private float visibility;
     private Color color;
     private double sailingTime;
@@ -159,7 +159,7 @@ public sealed class OceanPhenomenaPlugin : BaseUnityPlugin
             automaticActive = false;
             networkApplied = false;
             appliedNetworkSequence = 0;
-            lastCheckFrame = double.NaN;
+            lastCheckTime = double.NaN;
             return;
         }
 
@@ -191,7 +191,7 @@ public sealed class OceanPhenomenaPlugin : BaseUnityPlugin
         if (active == Phenomenon.None)
             CheckForEvent(networkWorld, player, ship, environment, seaLevel, now);
         else
-            lastCheckFrame = now;
+            lastCheckTime = now;
 
         var environmentKind = OceanWeather.Kind.Natural;
         if (active == Phenomenon.AzureBreeze)
@@ -220,10 +220,10 @@ public sealed class OceanPhenomenaPlugin : BaseUnityPlugin
         // The time counted toward sailing is clamped to 0..2 seconds per check, so a pause or a
         // time jump adds at most 2 seconds. For example, a 30 s gap counts as 2 s. The first check
         // after a reset (NaN) counts as zero.
-        var frameSeconds = double.IsNaN(lastCheckFrame)
+        var frameSeconds = double.IsNaN(lastCheckTime)
             ? 0d
-            : System.Math.Max(0d, System.Math.Min(2d, now - lastCheckFrame));
-        lastCheckFrame = now;
+            : System.Math.Max(0d, System.Math.Min(2d, now - lastCheckTime));
+        lastCheckTime = now;
         if (!ship || player.InInterior() || player.InIntro() ||
             player.GetCurrentBiome() != Heightmap.Biome.Ocean)
             return;
@@ -282,14 +282,14 @@ public sealed class OceanPhenomenaPlugin : BaseUnityPlugin
     private void PublishEvent(Phenomenon kind, bool manual, World world, Player player,
         Ship? ship, double now)
     {
-        var transform = ship ? ship.transform : player.transform;
+        var reference = ship ? ship.transform : player.transform;
         var state = new OceanEventState
         {
             Kind = (int)kind,
             Manual = manual,
             Started = now,
-            Anchor = transform.position,
-            Heading = transform.forward,
+            Anchor = reference.position,
+            Heading = reference.forward,
             Seed = (int)OceanGlow.Hash((uint)world.m_uid ^ (uint)(now * 1000d))
         };
         // For these kinds the seed is replaced with the system's own, so receivers can rebuild the
@@ -443,7 +443,7 @@ public sealed class OceanPhenomenaPlugin : BaseUnityPlugin
 
     private void AddEligible(Phenomenon phenomenon)
     {
-        for (var priority = 0; priority < 5; priority++)
+        for (var copy = 0; copy < 5; copy++)
             eligible.Add(phenomenon);
     }
 
@@ -651,7 +651,7 @@ public sealed class OceanPhenomenaPlugin : BaseUnityPlugin
             return;
         currentWorld = world;
         sailingTime = 0d;
-        lastCheckFrame = double.NaN;
+        lastCheckTime = double.NaN;
         cooldownUntil = 0d;
         appliedNetworkSequence = 0;
         networkApplied = false;

@@ -43,7 +43,7 @@ namespace OceanPhenomena
         /// <summary>
         /// NaN means no check has happened since the last reset, so the next one adds no time.
         /// </summary>
-        private double lastCheckFrame = double.NaN;
+        private double lastCheckTime = double.NaN;
         private static OceanPhenomenaPlugin instance;
         private OceanMultiplayer multiplayer;
         /// <summary>
@@ -320,7 +320,7 @@ namespace OceanPhenomena
                 automaticActive = false;
                 networkApplied = false;
                 appliedNetworkSequence = 0;
-                lastCheckFrame = double.NaN;
+                lastCheckTime = double.NaN;
                 return;
             }
 
@@ -385,7 +385,7 @@ namespace OceanPhenomena
             }
             else
             {
-                lastCheckFrame = now;
+                lastCheckTime = now;
             }
 
             // The whirlpool falls through to natural weather.
@@ -443,13 +443,13 @@ namespace OceanPhenomena
             // Each check adds at most 2 seconds of sailing time, so a stall or pause counts as 2
             // s. The first check after a reset (NaN) adds nothing. A negative difference counts as
             // 0.
-            double frameTime = double.IsNaN(lastCheckFrame)
+            double frameTime = double.IsNaN(lastCheckTime)
                 ? 0.0
                 : Math.Max(
                     0.0,
-                    Math.Min(2.0, now - lastCheckFrame)
+                    Math.Min(2.0, now - lastCheckTime)
                 );
-            lastCheckFrame = now;
+            lastCheckTime = now;
             if (
                 !ship
                 || player.InInterior()
@@ -1030,11 +1030,11 @@ namespace OceanPhenomena
                 activeNow ? 1.0f : 0.0f,
                 Time.deltaTime * 0.65f
             );
-            float value = brightness.Value;
+            float intensity = brightness.Value;
             // A forced or manually shared breeze treats brightness 0 as 1, so it stays visible.
             if (mode == BreezeMode.On || (networkActive && shared.Manual))
             {
-                value = value <= 0.0f ? 1.0f : value;
+                intensity = intensity <= 0.0f ? 1.0f : intensity;
             }
 
             // Once fully faded out, returning false ends the breeze in LateUpdate and starts the
@@ -1044,10 +1044,10 @@ namespace OceanPhenomena
                 ResetGlow();
                 return false;
             }
-            if (value > 0.0f)
+            if (intensity > 0.0f)
             {
-                Vector3 draw = ship ? ship.transform.position : player.transform.position;
-                glow.Draw(draw, ship, seaLevel, color, value * visibility);
+                Vector3 anchor = ship ? ship.transform.position : player.transform.position;
+                glow.Draw(anchor, ship, seaLevel, color, intensity * visibility);
             }
             else
             {
@@ -1111,7 +1111,7 @@ namespace OceanPhenomena
             if (world == currentWorld) return;
             currentWorld = world;
             sailingTime = 0.0;
-            lastCheckFrame = double.NaN;
+            lastCheckTime = double.NaN;
             cooldownUntil = 0.0;
             appliedNetworkSequence = 0;
             networkApplied = false;
