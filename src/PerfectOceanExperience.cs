@@ -25,27 +25,27 @@ namespace OceanPhenomena;
   Vector3 offset=player.transform.position-center;
   if(!lifted)
   {
-   float horizontal=offset.x*offset.x+offset.z*offset.z;
+   float horizontalSqr=offset.x*offset.x+offset.z*offset.z;
    // The capture window is from 3 below to 9 above the centre and within 10 horizontally.
    // Comparing squared values avoids a square root.
-   if(offset.y<-3||offset.y>9||horizontal>CaptureRadius*CaptureRadius) return;
-   ZSyncAnimation animator=player.GetZAnim();
-   Animator unityAnimator=animator?animator.GetComponentInChildren<Animator>():null;
+   if(offset.y<-3||offset.y>9||horizontalSqr>CaptureRadius*CaptureRadius) return;
+   ZSyncAnimation zAnim=player.GetZAnim();
+   Animator animator=zAnim?zAnim.GetComponentInChildren<Animator>():null;
    // Without a Unity Animator there is no speed to save and restore, so the player is not caught.
-   if(!unityAnimator) return;
-   lifted=player; animation=animator; liftedView=player.GetComponent<ZNetView>(); previousSpeed=unityAnimator.speed;
+   if(!animator) return;
+   lifted=player; animation=zAnim; liftedView=player.GetComponent<ZNetView>(); previousSpeed=animator.speed;
    caughtAt=age; nextDamageAt=age+DamageInterval; initialAltitude=offset.y;
-   initialRadius=Mathf.Sqrt(horizontal); initialAngle=Mathf.Atan2(offset.z,offset.x);
+   initialRadius=Mathf.Sqrt(horizontalSqr); initialAngle=Mathf.Atan2(offset.z,offset.x);
    vortexStart=start; vortexSeed=seed; currentLift=this; SetNetworkLiftAnimation(true);
   }
-  float lifeAge=age-caughtAt;
-  float height=initialAltitude+lifeAge*RiseSpeed;
+  float held=age-caughtAt;
+  float height=initialAltitude+held*RiseSpeed;
   // The low seed bit sets the orbit direction, using the same rule as the spin in Draw, so the
   // rider circles the way the drawn funnel turns.
-  float lifeDirection=((seed&1)==0?1:-1);
-  float angle=initialAngle+lifeDirection*lifeAge*OrbitSpeed;
+  float spin=((seed&1)==0?1:-1);
+  float angle=initialAngle+spin*held*OrbitSpeed;
   Vector3 radial=new Vector3(Mathf.Cos(angle),0,Mathf.Sin(angle));
-  Vector3 tangent=new Vector3(-radial.z,0,radial.x)*lifeDirection;
+  Vector3 tangent=new Vector3(-radial.z,0,radial.x)*spin;
   // Release runs before the fling so currentLift is already cleared and the UpdateMotion postfix
   // cannot overwrite this exit velocity. The lift ends at 140, below the 150 funnel top, and
   // throws the player sideways at 12 plus 4 outward plus 3 up, on top of the drift.
@@ -61,7 +61,7 @@ namespace OceanPhenomena;
   }
   // This eases from the capture point onto the funnel path over 2 seconds. At 1 second after
   // capture, blend is 0.5.
-  float blend=Mathf.Clamp01(lifeAge*0.5f);
+  float blend=Mathf.Clamp01(held*0.5f);
   // The orbit radius shrinks to half the funnel radius at the current height. At height 0 that is
   // 5.8 × 0.5 = 2.9.
   float flowRadius=Mathf.Lerp(initialRadius,WaterspoutVisual.FunnelRadius(Mathf.Max(0,height))*0.5f,blend);
@@ -264,9 +264,9 @@ sealed class WaterspoutVisual:IDisposable
    float angle=ring?phase+spin*age*2.9f+fraction*2*Mathf.PI:
     phase+armOffset+spin*(age*(1.35f+arm*.11f)-fraction*(4.8f+arm*.55f));
    Vector3 outward=new Vector3(Mathf.Cos(angle),0,Mathf.Sin(angle));
-   float lane=Mathf.PerlinNoise(7.2f+outward.x*2.3f+arm*5,8.3f+outward.z*2.3f+age*.17f);
-   float center=ring?8.8f+2.6f*(lane-.5f):8.3f+(21.0f+2.7f*arm)*Mathf.Pow(fraction,1.22f)+3.4f*(lane-.5f);
-   float halfWidth=(ring?2.7f:Mathf.Lerp(2.65f,1.5f,fraction))*(.68f+.65f*lane);
+   float noise=Mathf.PerlinNoise(7.2f+outward.x*2.3f+arm*5,8.3f+outward.z*2.3f+age*.17f);
+   float center=ring?8.8f+2.6f*(noise-.5f):8.3f+(21.0f+2.7f*arm)*Mathf.Pow(fraction,1.22f)+3.4f*(noise-.5f);
+   float halfWidth=(ring?2.7f:Mathf.Lerp(2.65f,1.5f,fraction))*(.68f+.65f*noise);
    // Arm tails lag behind the motion by up to 13 seconds of velocity, scaled by the square of the
    // distance along the arm.
    Vector3 reference=ring?position:position-velocity*(Mathf.Min(age,13)*fraction*fraction);
@@ -278,7 +278,7 @@ sealed class WaterspoutVisual:IDisposable
    { previous=-1; continue; }
    float envelope=ring?.64f:Mathf.Sin(fraction*Mathf.PI)*sweep*(.57f-fraction*.24f);
    float breakup=Mathf.PerlinNoise(18+fraction*14+arm*3,phase+age*.34f);
-   float broken=ring?Mathf.Lerp(.38f,1,Mathf.InverseLerp(.2f,.76f,lane)):
+   float broken=ring?Mathf.Lerp(.38f,1,Mathf.InverseLerp(.2f,.76f,noise)):
     Mathf.SmoothStep(0,1,Mathf.InverseLerp(.36f,.68f,breakup));
    Color color=new Color(.76f,.84f,.85f,envelope*strength*broken);
    int current=vertices.Count;
@@ -287,10 +287,10 @@ sealed class WaterspoutVisual:IDisposable
    uvs.Add(new Vector2(coordinate,0)); uvs.Add(new Vector2(coordinate,.5f)); uvs.Add(new Vector2(coordinate,1));
    colors.Add(color);colors.Add(color);colors.Add(color);
    // Three vertex rows give two quads per segment.
-   if(previous>=0) for(int lane2=0;lane2<2;lane2++)
+   if(previous>=0) for(int segment=0;segment<2;segment++)
    {
-    foamIndices.Add(previous+lane2);foamIndices.Add(current+lane2);foamIndices.Add(current+lane2+1);
-    foamIndices.Add(previous+lane2);foamIndices.Add(current+lane2+1);foamIndices.Add(previous+lane2+1);
+    foamIndices.Add(previous+segment);foamIndices.Add(current+segment);foamIndices.Add(current+segment+1);
+    foamIndices.Add(previous+segment);foamIndices.Add(current+segment+1);foamIndices.Add(previous+segment+1);
    }
    previous=current;
   }
@@ -328,8 +328,8 @@ sealed class WaterspoutVisual:IDisposable
   for(int y=0;y<TextureSize;y++)for(int x=0;x<TextureSize;x++)
   {
    float v=y/(float)(TextureSize-1),u=x/(float)(TextureSize-1);
-   float height=2*v-1,radius=2*u-1;
-   float radial=Mathf.Clamp01(1-height*height-radius*radius);
+   float dy=2*v-1,dx=2*u-1;
+   float radial=Mathf.Clamp01(1-dy*dy-dx*dx);
    float filament=.62f*Mathf.PerlinNoise(8.6f+v*4.4f,5.8f+u*5.7f)+
     .38f*Mathf.PerlinNoise(22.4f+v*12,13.2f+u*14);
    float alpha=radial*radial*Mathf.SmoothStep(.22f,1f,filament);

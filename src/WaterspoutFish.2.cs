@@ -87,12 +87,12 @@ namespace OceanPhenomena
                 Vector3 target = position + WaterspoutVisual.FunnelAxis(altitude, age, visualPhase) + outward * radius;
                 // The tangential speed is OrbitSpeed × radius, which matches how fast the angle
                 // advances. At radius 3 that is about 9.15 u/s.
-                Vector3 desiredVelocity = (velocity + tangent * (OrbitSpeed * radius) +
+                Vector3 force = (velocity + tangent * (OrbitSpeed * radius) +
                                            Vector3.ClampMagnitude((target - item.Body.position) * 2.3f, 13f) -
                                            item.Body.linearVelocity) * 5.2f;
                 // Gravity is cancelled so that the applied force alone holds the fish's altitude.
-                if (item.Body.useGravity) desiredVelocity -= Physics.gravity;
-                item.Body.AddForce(Vector3.ClampMagnitude(desiredVelocity, 46f) * strength,
+                if (item.Body.useGravity) force -= Physics.gravity;
+                item.Body.AddForce(Vector3.ClampMagnitude(force, 46f) * strength,
                     ForceMode.Acceleration);
                 // The fish is only banked into the orbit once it is 0.35 above the surface.
                 if (item.Body.position.y > level + 0.35f)

@@ -48,10 +48,10 @@ internal sealed class WaterspoutFlyingObjects
         {
             int launch = newest - k;
             var item = pool[(launch + pool.Count) % pool.Count];
-            float local = age - launch * interval;
+            float life = age - launch * interval;
             // Items are hidden before their launch, after their lifetime, and whenever strength is
             // 0.07 or less.
-            if (launch < 0 || local >= lifetime || strength <= .07f)
+            if (launch < 0 || life >= lifetime || strength <= .07f)
             {
                 if (item.activeSelf) item.SetActive(false);
                 continue;
@@ -61,15 +61,15 @@ internal sealed class WaterspoutFlyingObjects
             float unit = OceanGlow.UnitHash(seed ^ (uint)(launch * -1640531527));
             // Progress runs from 0.45 s to lifetime - 0.7 s, e.g. 0.45 to 15.7 s for fish. The
             // 1.13 exponent slows the early climb from -1.65 to 150.
-            float life = Mathf.InverseLerp(.45f, lifetime - .7f, local);
-            float height = Mathf.Lerp(-1.65f, WaterspoutVisual.FunnelHeight, Mathf.Pow(life, 1.13f));
-            float angle = phase + unit * Mathf.PI * 2f + spin * local * (2.5f + .45f * unit);
+            float climb = Mathf.InverseLerp(.45f, lifetime - .7f, life);
+            float height = Mathf.Lerp(-1.65f, WaterspoutVisual.FunnelHeight, Mathf.Pow(climb, 1.13f));
+            float angle = phase + unit * Mathf.PI * 2f + spin * life * (2.5f + .45f * unit);
             // Height starts below zero, so it is clamped before sampling the funnel.
             float funnel = WaterspoutVisual.FunnelRadius(Mathf.Max(0f, height));
             // Over the first 3 s the radius eases from an 11–17 m ring in to the funnel wall.
             float spawnRadius = Mathf.Lerp(11f + 6f * unit,
                 funnel * (.89f + .26f * unit),
-                Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(local / 3f)));
+                Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(life / 3f)));
             var horizontal = new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle));
             var axis = WaterspoutVisual.FunnelAxis(Mathf.Max(0f, height), age, phase);
             item.transform.localPosition = new Vector3(axis.x, height, axis.z) + horizontal * spawnRadius;
@@ -77,11 +77,11 @@ internal sealed class WaterspoutFlyingObjects
             // The upward component stays positive even when spin is negative.
             orbit.y = Mathf.Abs(orbit.y);
             var tumble = debris
-                ? Quaternion.Euler(local * (160f + unit * 140f), unit * 360f, local * (105f + unit * 175f))
-                : Quaternion.Euler(13f * Mathf.Sin(local * 5.0f), 0f, 45f * Mathf.Sin(local * 2.8f + unit));
+                ? Quaternion.Euler(life * (160f + unit * 140f), unit * 360f, life * (105f + unit * 175f))
+                : Quaternion.Euler(13f * Mathf.Sin(life * 5.0f), 0f, 45f * Mathf.Sin(life * 2.8f + unit));
             item.transform.localRotation = Quaternion.LookRotation(orbit, Vector3.up) * tumble;
             // The last 0.65 s shrinks the scale to zero rather than popping the item out.
-            float visibility = Mathf.Clamp01((lifetime - local) / .65f) * Mathf.SmoothStep(0f, 1f, strength);
+            float visibility = Mathf.Clamp01((lifetime - life) / .65f) * Mathf.SmoothStep(0f, 1f, strength);
             float scale = debris ? Mathf.Lerp(1.45f, 2.2f, unit) : 1.25f + .50f * unit;
             item.transform.localScale = Vector3.one * (visibility * scale);
             if (!item.activeSelf) item.SetActive(true);
@@ -92,20 +92,20 @@ internal sealed class WaterspoutFlyingObjects
     {
         var scene = ZNetScene.instance;
         if (!scene) return;
-        var prefabs = new List<GameObject>();
+        var models = new List<GameObject>();
         foreach (string name in debris ? DebrisPrefabs : FishPrefabs)
         {
             var prefab = scene.GetPrefab(name);
             if (!prefab) continue;
             var model = CreateModel(prefab);
-            if (model) prefabs.Add(model);
+            if (model) models.Add(model);
         }
-        if (prefabs.Count == 0) return;
+        if (models.Count == 0) return;
         int count = Mathf.CeilToInt(lifetime / interval) + 1;
         // Pool items cycle round-robin through whichever models were built.
-        for (int i = 0; i < count; i++) pool.Add(Object.Instantiate(prefabs[i % prefabs.Count], parent));
+        for (int i = 0; i < count; i++) pool.Add(Object.Instantiate(models[i % models.Count], parent));
         // The templates are destroyed once copied, leaving the pool as the only owner.
-        foreach (var prefab in prefabs) Object.Destroy(prefab);
+        foreach (var model in models) Object.Destroy(model);
     }
 
     /// <summary>Copies only rendering data, so no prefab logic runs on the

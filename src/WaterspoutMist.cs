@@ -76,11 +76,11 @@ internal sealed class WaterspoutMist : System.IDisposable
             float puffSize = (6f + .63f * plume) * puff.Size;
             // Puffs fade in over the first 5 units above the water and fade out over the top 20%
             // of the column, which hides the wrap.
-            float isolatedBase = Mathf.SmoothStep(0f, 1f, altitude / 5f) *
+            float heightFade = Mathf.SmoothStep(0f, 1f, altitude / 5f) *
                 (1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(.8f, 1f, t)));
             // Thins puffs the camera is close to or inside: 0 within 15% of the puff's size, and
             // full beyond 66%.
-            float perspective = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(puffSize * .15f,
+            float cameraFade = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(puffSize * .15f,
                 puffSize * .66f, Vector3.Distance(camera, point)));
             // Puffs on the axis are densest: 0.51 at Radius 0, falling to about 0.24 at the
             // largest Radius of 0.88.
@@ -92,7 +92,7 @@ internal sealed class WaterspoutMist : System.IDisposable
                 position = point,
                 startSize = puffSize,
                 rotation = angle * Mathf.Rad2Deg * .23f,
-                startColor = new Color(1f, 1f, 1f, strength * coreDensity * isolatedBase * perspective),
+                startColor = new Color(1f, 1f, 1f, strength * coreDensity * heightFade * cameraFade),
                 startLifetime = 2f,
                 remainingLifetime = 1f,
                 randomSeed = (uint)(i + 1)
@@ -131,14 +131,14 @@ internal sealed class WaterspoutMist : System.IDisposable
         if (!sourceRenderer || !sourceRenderer.sharedMaterial ||
             !sourceRenderer.sharedMaterial.shader.isSupported) return null;
         // The copy is tinted white, which leaves the source mist's own material unchanged.
-        Material self = new Material(sourceRenderer.sharedMaterial) { renderQueue = 3105 };
-        if (self.HasProperty("_Color")) self.SetColor("_Color", Color.white);
-        if (self.HasProperty("_TintColor")) self.SetColor("_TintColor", Color.white);
+        Material material = new Material(sourceRenderer.sharedMaterial) { renderQueue = 3105 };
+        if (material.HasProperty("_Color")) material.SetColor("_Color", Color.white);
+        if (material.HasProperty("_TintColor")) material.SetColor("_TintColor", Color.white);
         var streams = new System.Collections.Generic.List<ParticleSystemVertexStream>();
         sourceRenderer.GetActiveVertexStreams(streams);
         renderer.SetActiveVertexStreams(streams);
-        renderer.sharedMaterial = self;
-        return self;
+        renderer.sharedMaterial = material;
+        return material;
     }
 
     public void Dispose()

@@ -97,8 +97,8 @@ namespace OceanPhenomena
                                   tangent * (1.4f + 1.2f * capture);
                 Vector3 lateral = target.Body.linearVelocity;
                 lateral.y = 0f;
-                Vector3 horizontal = Vector3.ClampMagnitude((desired - lateral) * 2.1f, 9f);
-                target.Body.AddForce(horizontal * capture, ForceMode.Acceleration);
+                Vector3 correction = Vector3.ClampMagnitude((desired - lateral) * 2.1f, 9f);
+                target.Body.AddForce(correction * capture, ForceMode.Acceleration);
                 // A hull should complete a visibly coherent carousel rather
                 // than an ever-faster centrifugal fold. Ease off as angular
                 // speed approaches the native Valheim cap; reduce only the

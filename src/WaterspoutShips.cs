@@ -88,11 +88,11 @@ internal sealed class WaterspoutShips
             float sense = (seed & 1u) == 0u ? 1f : -1f;
             // delta points from the hull toward the centre. The 2.8 floor avoids dividing by zero
             // and shortens the vector near the core.
-            Vector3 outward = delta / Mathf.Max(distance, 2.8f);
-            Vector3 tangent = Vector3.Cross(Vector3.up, outward) * sense;
+            Vector3 inward = delta / Mathf.Max(distance, 2.8f);
+            Vector3 tangent = Vector3.Cross(Vector3.up, inward) * sense;
             // At full pull the target velocity adds 6.9 m/s along delta and 3.9 m/s around the
             // funnel, on top of travel.
-            Vector3 desired = travel + outward * (2.7f + 4.2f * pull) + tangent * (2.1f + 1.8f * pull);
+            Vector3 desired = travel + inward * (2.7f + 4.2f * pull) + tangent * (2.1f + 1.8f * pull);
             Vector3 horizontal = target.Body.linearVelocity;
             horizontal.y = 0f;
             Vector3 correction = Vector3.ClampMagnitude((desired - horizontal) * 2.1f, 9f);
@@ -106,7 +106,7 @@ internal sealed class WaterspoutShips
             if (distance <= CoreRadius && strength >= 0.35f &&
                 Time.fixedTime - target.LastDamage >= 1f)
             {
-                Damage(target, outward);
+                Damage(target, inward);
             }
         }
 

@@ -88,9 +88,9 @@ namespace OceanPhenomena
             new Terminal.ConsoleCommand("ocean_tornado", "[start|stop] - preview a local waterspout.", args =>
             {
                 var player = Player.m_localPlayer;
-                var weather = ZoneSystem.instance;
-                var g = WorldGenerator.instance;
-                if (!ZNet.instance || ZNet.World == null || !player || !weather || g == null)
+                var zones = ZoneSystem.instance;
+                var generator = WorldGenerator.instance;
+                if (!ZNet.instance || ZNet.World == null || !player || !zones || generator == null)
                     { args.Context.AddString("Join a world to use ocean_tornado."); return; }
                 SyncWorld(ZNet.World);
                 if (args.Length == 2 && string.Equals(args[1], "stop", StringComparison.OrdinalIgnoreCase))
@@ -118,13 +118,13 @@ namespace OceanPhenomena
                     // to equal that step.
                     Vector3 direction = Quaternion.Euler(0f, attempt * RainLead, 0f) * flat;
                     Vector3 spawn = origin.position + direction * 36f;
-                    spawn.y = weather.m_waterLevel;
+                    spawn.y = zones.m_waterLevel;
                     var candidate = new Vortex
                     {
                         Origin = spawn, Velocity = -direction * TravelSpeed, TurnRadius = ringIndex == 0 ? 28f : 17f, Start = now,
                         Seed = OceanGlow.Hash((uint)(now * 10.0))
                     };
-                    if (!PathIsWater(g, candidate, weather.m_waterLevel, false)) continue;
+                    if (!PathIsWater(generator, candidate, zones.m_waterLevel, false)) continue;
                     preview = candidate;
                     onPreviewStarted();
                     // Fish and ships are moved only when the host has no peers, matching the check
@@ -253,8 +253,8 @@ namespace OceanPhenomena
         void FindNearby(Vector3 observer, float seaLevel, double now, long cycle, double rainStart)
         {
             nearby.Clear();
-            var g = WorldGenerator.instance;
-            if (g == null) return;
+            var generator = WorldGenerator.instance;
+            if (generator == null) return;
             if (cycle != routeCycle)
             {
                 checkedRoutes.Clear();
@@ -275,20 +275,20 @@ namespace OceanPhenomena
                 // Natural spouts begin between 45 and 85 s after the rain starts.
                 double spawn = rainStart + RainLead + OceanGlow.UnitHash(chooser ^ 0x27D4EB2Fu) * SpawnSpread;
                 if (now < spawn || now >= spawn + Duration) continue;
-                float travel = OceanGlow.UnitHash(chooser ^ 0xD1B54A35u) * Mathf.PI * 2f;
-                var velocity = new Vector3(Mathf.Cos(travel), 0f, Mathf.Sin(travel));
+                float angle = OceanGlow.UnitHash(chooser ^ 0xD1B54A35u) * Mathf.PI * 2f;
+                var direction = new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle));
                 var candidate = new Vortex
                 {
                     Origin = new Vector3((gx + 0.18f + 0.64f * OceanGlow.UnitHash(chooser ^ 0xCA5A826Bu)) * CellSize, seaLevel,
                         (gz + 0.18f + 0.64f * OceanGlow.UnitHash(chooser ^ 0x8DA6B343u)) * CellSize),
-                    Velocity = velocity * TravelSpeed, Start = spawn, Seed = OceanGlow.Hash(chooser),
+                    Velocity = direction * TravelSpeed, Start = spawn, Seed = OceanGlow.Hash(chooser),
                 };
                 if (HorizontalDistanceSquared(observer, candidate.Position(now)) > reach * reach) continue;
                 // Routes are cached per cell hash for the current cycle, because terrain sampling
                 // is the costly part.
                 if (!checkedRoutes.TryGetValue(chooser, out bool clear))
                 {
-                    clear = PathIsWater(g, candidate, seaLevel, true);
+                    clear = PathIsWater(generator, candidate, seaLevel, true);
                     checkedRoutes.Add(chooser, clear);
                 }
                 if (clear) nearby.Add(candidate);

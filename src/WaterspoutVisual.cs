@@ -58,14 +58,14 @@ internal sealed class WaterspoutVisual : System.IDisposable
         mesh = new Mesh { name = "Waterspout mist" };
         mesh.MarkDynamic();
         root.AddComponent<MeshFilter>().sharedMesh = mesh;
-        MeshRenderer r = root.AddComponent<MeshRenderer>();
+        MeshRenderer renderer = root.AddComponent<MeshRenderer>();
         // Material order must match the submesh order set in Draw: submesh 0 is foam and submesh 1
         // is wisps.
-        r.sharedMaterials = new[] { foamMaterial, material };
-        r.shadowCastingMode = ShadowCastingMode.Off;
-        r.receiveShadows = false;
-        r.lightProbeUsage = LightProbeUsage.Off;
-        r.reflectionProbeUsage = ReflectionProbeUsage.Off;
+        renderer.sharedMaterials = new[] { foamMaterial, material };
+        renderer.shadowCastingMode = ShadowCastingMode.Off;
+        renderer.receiveShadows = false;
+        renderer.lightProbeUsage = LightProbeUsage.Off;
+        renderer.reflectionProbeUsage = ReflectionProbeUsage.Off;
     }
 
     /// <summary>
@@ -136,12 +136,12 @@ internal sealed class WaterspoutVisual : System.IDisposable
         Color low = night ? new Color(0.16f, 0.20f, 0.28f) : new Color(0.22f, 0.27f, 0.31f);
         Color high = night ? new Color(0.33f, 0.40f, 0.49f) : new Color(0.49f, 0.56f, 0.61f);
         const int LayerCount = 36;
-        Vector3 root = FunnelAxis(147f, age, phase);
+        Vector3 top = FunnelAxis(147f, age, phase);
         for (uint layer = 0u; layer < LayerCount; layer++)
         {
             float jitter = OceanGlow.UnitHash(layer ^ 0xE120FC15u); float angle = layer * 2.399963f + phase + spin * age * (0.18f + 0.09f * jitter);
             float basePolar = Mathf.Lerp(5f, 49f, Mathf.Sqrt((layer + 0.5f) / LayerCount));
-            Vector3 point = root + new Vector3(Mathf.Cos(angle) * basePolar * 1.18f,
+            Vector3 point = top + new Vector3(Mathf.Cos(angle) * basePolar * 1.18f,
                 (jitter - 0.33f) * 14f, Mathf.Sin(angle) * basePolar * .83f);
             // Visibility fades from full at radius 28 to zero at 62, so the outermost layer
             // (radius 48.7) keeps about 39%.
@@ -193,7 +193,7 @@ internal sealed class WaterspoutVisual : System.IDisposable
         float ageFade = 1f - .62f * Mathf.InverseLerp(12f, 40f, age);
         // Holds the index of the previous cross-section. A value of -1 means the next
         // cross-section starts a new strip.
-        int first = -1;
+        int previous = -1;
         for (int step = 0; step <= segments; step++)
         {
             float t = step / (float)segments;
@@ -218,7 +218,7 @@ internal sealed class WaterspoutVisual : System.IDisposable
             // strip is broken, so no quad spans the gap.
             if (!PlaceFoam(ref inner, seaLevel) || !PlaceFoam(ref center, seaLevel) || !PlaceFoam(ref outer, seaLevel))
             {
-                first = -1;
+                previous = -1;
                 continue;
             }
             // The sine makes arm opacity peak mid-arm and fall to 0 at both ends.
@@ -242,17 +242,17 @@ internal sealed class WaterspoutVisual : System.IDisposable
             colors.Add(color);
             colors.Add(color);
             colors.Add(color);
-            if (first >= 0)
+            if (previous >= 0)
             {
                 // Two quads join to the previous cross-section: inner to centre, and centre to
                 // outer.
                 for (int segment = 0; segment < 2; segment++)
                 {
-                    foamIndices.Add(first + segment); foamIndices.Add(index + segment); foamIndices.Add(index + segment + 1);
-                    foamIndices.Add(first + segment); foamIndices.Add(index + segment + 1); foamIndices.Add(first + segment + 1);
+                    foamIndices.Add(previous + segment); foamIndices.Add(index + segment); foamIndices.Add(index + segment + 1);
+                    foamIndices.Add(previous + segment); foamIndices.Add(index + segment + 1); foamIndices.Add(previous + segment + 1);
                 }
             }
-            first = index;
+            previous = index;
         }
     }
 
