@@ -74,12 +74,12 @@ namespace OceanPhenomena
             for (int index = 0; index < 3 && sparks.Count < Limit; ++index)
             {
                 uint seed = unchecked(++serial * 0x9E3779B9u);
-                float a = OceanGlow.UnitHash(seed), b = OceanGlow.UnitHash(seed ^ 0x85EBCA6Bu), c = OceanGlow.UnitHash(seed ^ 0x27D4EB2Fu);
+                float outward = OceanGlow.UnitHash(seed), lengthwise = OceanGlow.UnitHash(seed ^ 0x85EBCA6Bu), timing = OceanGlow.UnitHash(seed ^ 0x27D4EB2Fu);
                 sparks.Add(new Spark
                 {
-                    Origin = point + side * (beam * (0.22f + 0.48f * a)) - forward * (1.1f * b),
-                    Drift = side * (Spacing + 0.26f * Mathf.Min(speed, 5f)) * (0.44f + 0.86f * a) + forward * ((b - 0.33f) * 0.46f),
-                    Born = now, Lifetime = 3.4f + 4.8f * c, Size = 0.075f + 0.16f * b * b, Brightness = strength * (0.25f + 0.65f * a), Phase = c,
+                    Origin = point + side * (beam * (0.22f + 0.48f * outward)) - forward * (1.1f * lengthwise),
+                    Drift = side * (Spacing + 0.26f * Mathf.Min(speed, 5f)) * (0.44f + 0.86f * outward) + forward * ((lengthwise - 0.33f) * 0.46f),
+                    Born = now, Lifetime = 3.4f + 4.8f * timing, Size = 0.075f + 0.16f * lengthwise * lengthwise, Brightness = strength * (0.25f + 0.65f * outward), Phase = timing,
                 });
             }
         }

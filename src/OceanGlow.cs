@@ -152,20 +152,20 @@ internal sealed class OceanGlow : System.IDisposable
   {
     wake.Update(ship, now);
     Color wakeColor = Color.Lerp(tint, SparkColor, 0.4f);
-    foreach (AzureWake.Spark generated in wake.Sparks)
+    foreach (AzureWake.Spark spark in wake.Sparks)
     {
-      float age = now - generated.Born;
-      float life = age / generated.Lifetime;
-      Vector3 point = generated.Origin + generated.Drift * (age / (1f + 0.075f * age));
+      float age = now - spark.Born;
+      float life = age / spark.Lifetime;
+      Vector3 point = spark.Origin + spark.Drift * (age / (1f + 0.075f * age));
       float fade = RangeFade(point);
       if (fade <= 0f || !PlaceOnWater(ref point)) continue;
       float appear = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(age * 6f));
       float dim = 1f - life;
-      float breath = 0.7f + 0.3f * Mathf.Sin(now * 6.1f + 23f * generated.Phase);
-      float opacity = fade * intensity * generated.Brightness * appear * dim * dim * breath;
-      float radius = generated.Size * (1f + 0.75f * life);
-      AddQuad(point, generated.Drift.normalized, radius * 3.1f, radius, wakeColor, opacity * 0.82f);
-      if (generated.Phase > 0.73f)
+      float breath = 0.7f + 0.3f * Mathf.Sin(now * 6.1f + 23f * spark.Phase);
+      float opacity = fade * intensity * spark.Brightness * appear * dim * dim * breath;
+      float radius = spark.Size * (1f + 0.75f * life);
+      AddQuad(point, spark.Drift.normalized, radius * 3.1f, radius, wakeColor, opacity * 0.82f);
+      if (spark.Phase > 0.73f)
       {
         point.y += 0.08f + 0.22f * Mathf.Sin(life * Mathf.PI);
         AddQuad(point, sparkUp * radius, sparkRight * radius, wakeColor, opacity * 0.93f);
@@ -188,25 +188,25 @@ internal sealed class OceanGlow : System.IDisposable
     {
       uint key = cellKey ^ unchecked((uint)(layer + 1) * 0xC2B2AE35u);
       float phase = UnitHash(key);
-      float speed = now * (0.36f + 0.4f * phase) + phase * 22f;
-      float ascent = 0.5f + 0.5f * Mathf.Sin(speed);
+      float cycle = now * (0.36f + 0.4f * phase) + phase * 22f;
+      float ascent = 0.5f + 0.5f * Mathf.Sin(cycle);
       // Each layer orbits independently, but the horizontal motion stays local to the visible lens.
       Vector3 columnPoint = point + new Vector3(
-        3.4f * (UnitHash(key ^ 0x27D4EB2Fu) - 0.5f) + 0.8f * Mathf.Sin(speed),
+        3.4f * (UnitHash(key ^ 0x27D4EB2Fu) - 0.5f) + 0.8f * Mathf.Sin(cycle),
         0f,
-        3.4f * (UnitHash(key ^ 0x85EBCA6Bu) - 0.5f) + 0.8f * Mathf.Cos(speed));
+        3.4f * (UnitHash(key ^ 0x85EBCA6Bu) - 0.5f) + 0.8f * Mathf.Cos(cycle));
       if (!PlaceOnWater(ref columnPoint)) continue;
       float surfaceHeight = columnPoint.y;
       float seaDepth = surfaceHeight - seabed;
-      float minAltitude = layer == 0 ? 0.06f + 0.1f * phase : 0.32f + 0.22f * phase;
-      float desiredAltitude = layer == 2 ? seaDepth - (0.45f + 1.1f * phase + 0.6f * ascent)
-        : Mathf.Min(seaDepth * minAltitude + 0.22f * ascent, layer == 0 ? 4f : 23f);
-      if (desiredAltitude < 0.22f) continue;
-      columnPoint.y -= desiredAltitude;
-      float size = (0.075f + 0.1f * phase) * (1f + Mathf.Min(desiredAltitude, 60f) * 0.012f);
-      float flicker = 0.5f + 0.5f * Mathf.Sin(speed * 1.45f);
+      float depthFraction = layer == 0 ? 0.06f + 0.1f * phase : 0.32f + 0.22f * phase;
+      float sparkDepth = layer == 2 ? seaDepth - (0.45f + 1.1f * phase + 0.6f * ascent)
+        : Mathf.Min(seaDepth * depthFraction + 0.22f * ascent, layer == 0 ? 4f : 23f);
+      if (sparkDepth < 0.22f) continue;
+      columnPoint.y -= sparkDepth;
+      float size = (0.075f + 0.1f * phase) * (1f + Mathf.Min(sparkDepth, 60f) * 0.012f);
+      float flicker = 0.5f + 0.5f * Mathf.Sin(cycle * 1.45f);
       Color layerColor = Color.Lerp(SparkColor, SubmergedSparkColor, 0.25f + 0.3f * layer);
-      float clarity = 0.26f + 0.74f / (1f + 0.085f * desiredAltitude);
+      float clarity = 0.26f + 0.74f / (1f + 0.085f * sparkDepth);
       float opacity = intensity * clarity * (0.4f + 0.49f * flicker);
       DrawSubmergedSpark(columnPoint, surfaceHeight, layerColor, size, opacity);
     }
@@ -218,14 +218,14 @@ internal sealed class OceanGlow : System.IDisposable
     {
       uint key = cellKey ^ (offset + 1) * 0x9E3779B9;
       float phase = UnitHash(key);
-      float speed = now * (0.6f + 0.45f * phase) + phase * 19f;
-      float flicker = 0.5f + 0.5f * Mathf.Sin(speed);
+      float cycle = now * (0.6f + 0.45f * phase) + phase * 19f;
+      float flicker = 0.5f + 0.5f * Mathf.Sin(cycle);
       float altitude = 0.3f + (MaxSparkHeight - 0.3f) * ((float)offset + 0.06f + 0.68f * phase + 0.26f * flicker) / 3f;
-      Vector3 point2 = point + new Vector3(3.5f * (UnitHash(key ^ 0x27D4EB2Fu) - 0.5f) + 0.9f * Mathf.Cos(speed), altitude,
-        3.5f * (UnitHash(key ^ 0x85EBCA6Bu) - 0.5f) + 0.9f * Mathf.Sin(speed));
+      Vector3 sparkPoint = point + new Vector3(3.5f * (UnitHash(key ^ 0x27D4EB2Fu) - 0.5f) + 0.9f * Mathf.Cos(cycle), altitude,
+        3.5f * (UnitHash(key ^ 0x85EBCA6Bu) - 0.5f) + 0.9f * Mathf.Sin(cycle));
       float size = 0.03f + 0.07f * phase;
-      float breath = 0.5f + 0.5f * Mathf.Sin(speed * 2.1f);
-      AddQuad(point2, sparkUp * size, sparkRight * size, SparkColor,
+      float breath = 0.5f + 0.5f * Mathf.Sin(cycle * 2.1f);
+      AddQuad(sparkPoint, sparkUp * size, sparkRight * size, SparkColor,
         intensity * (0.08f + 0.56f * breath * breath));
     }
   }
@@ -365,13 +365,13 @@ internal sealed class AzureWaterTint
   private readonly List<MeshRenderer> removed = new();
   private readonly MaterialPropertyBlock working = new();
   private float nextUpdate;
-  private int update;
+  private int updateCount;
 
   public void Draw(Color tint, float intensity)
   {
     if (Time.unscaledTime < nextUpdate) return;
     nextUpdate = Time.unscaledTime + 0.12f;
-    update++;
+    updateCount++;
     float amount = Mathf.Clamp01(intensity * 0.82f);
     foreach (WaterVolume? volume in WaterVolume.Instances)
     {
@@ -387,7 +387,7 @@ internal sealed class AzureWaterTint
         tile.Shallow = GetColor(tile, Shallow); tile.Deep = GetColor(tile, Deep);
         tiles[renderer] = tile;
       }
-      tile.LastSeen = update;
+      tile.LastSeen = updateCount;
       renderer.GetPropertyBlock(working);
       working.SetColor(Surface, Blend(tile.Surface, tint * 2.55f, amount));
       working.SetColor(Top, Blend(tile.Top, tint * 2.1f, amount));
@@ -396,7 +396,7 @@ internal sealed class AzureWaterTint
       renderer.SetPropertyBlock(working);
     }
     removed.Clear();
-    foreach (var pair in tiles) if (!pair.Key || pair.Value.LastSeen != update) { Restore(pair.Key, pair.Value); removed.Add(pair.Key); }
+    foreach (var pair in tiles) if (!pair.Key || pair.Value.LastSeen != updateCount) { Restore(pair.Key, pair.Value); removed.Add(pair.Key); }
     foreach (MeshRenderer renderer in removed) tiles.Remove(renderer);
   }
 

@@ -143,11 +143,11 @@ internal sealed class OceanGlow : IDisposable
             nextSeabedRefresh = now + 2f;
         }
         // The grid is 15 × 15 cells of 5 m. Points beyond Radius get a fade of 0 and are skipped.
-        var firstX = Mathf.FloorToInt(center.x / CellSize);
-        var firstZ = Mathf.FloorToInt(center.z / CellSize);
-        for (var z = firstZ - CellRange; z <= firstZ + CellRange; ++z)
+        var centerX = Mathf.FloorToInt(center.x / CellSize);
+        var centerZ = Mathf.FloorToInt(center.z / CellSize);
+        for (var z = centerZ - CellRange; z <= centerZ + CellRange; ++z)
         {
-            for (var x = firstX - CellRange; x <= firstX + CellRange; ++x)
+            for (var x = centerX - CellRange; x <= centerX + CellRange; ++x)
             {
                 // The seed depends only on the cell coordinates, so each cell keeps the same
                 // layout as the centre moves. The casts wrap negative coordinates.
@@ -186,8 +186,8 @@ internal sealed class OceanGlow : IDisposable
         }
         // Measures how far the point rises above the mean of four neighbours 0.7 m away, so only
         // local peaks glow. Visibility is 0 below 6 mm and full from 15 cm.
-        var maximumHeight = point.y - (west.y + east.y + north.y + south.y) * .25f;
-        var visibility = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(.006f, .15f, maximumHeight));
+        var disturbance = point.y - (west.y + east.y + north.y + south.y) * .25f;
+        var visibility = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(.006f, .15f, disturbance));
         if (visibility <= 0f)
         {
             return;
@@ -275,26 +275,26 @@ internal sealed class OceanGlow : IDisposable
         {
             var itemSeed = cellKey ^ unchecked((uint)((item + 1) * unchecked((int)0xC2B2AE35)));
             var randomOffset = UnitHash(itemSeed);
-            var age = now * (.36f + .4f * randomOffset) + 22f * randomOffset;
-            var lifeProgress = .5f + .5f * Mathf.Sin(age);
+            var cycle = now * (.36f + .4f * randomOffset) + 22f * randomOffset;
+            var ascent = .5f + .5f * Mathf.Sin(cycle);
             var offset = new Vector3(
-                3.4f * (UnitHash(itemSeed ^ 0x27D4EB2Fu) - .5f) + .8f * Mathf.Sin(age),
+                3.4f * (UnitHash(itemSeed ^ 0x27D4EB2Fu) - .5f) + .8f * Mathf.Sin(cycle),
                 0f,
-                3.4f * (UnitHash(itemSeed ^ 0x85EBCA6Bu) - .5f) + .8f * Mathf.Cos(age));
+                3.4f * (UnitHash(itemSeed ^ 0x85EBCA6Bu) - .5f) + .8f * Mathf.Cos(cycle));
             var position = point + offset;
             if (!PlaceOnWater(ref position))
             {
                 continue;
             }
             var surface = position.y;
-            var distance = surface - seabed;
+            var seaDepth = surface - seabed;
             // For example, with 10 m of water and randomOffset 0.5: item 0 sits about 1.1 m down
             // (cap 4 m), item 1 about 4.3 m (cap 23 m), and item 2 about 9 m, just above the
             // seabed.
             var minimumFraction = item == 0 ? .06f + .1f * randomOffset : .32f + .22f * randomOffset;
             var depth = item == 2
-                ? distance - (.45f + 1.1f * randomOffset + .6f * lifeProgress)
-                : Mathf.Min(distance * minimumFraction + .22f * lifeProgress, item == 0 ? 4f : 23f);
+                ? seaDepth - (.45f + 1.1f * randomOffset + .6f * ascent)
+                : Mathf.Min(seaDepth * minimumFraction + .22f * ascent, item == 0 ? 4f : 23f);
             if (depth < .22f)
             {
                 continue;
@@ -303,7 +303,7 @@ internal sealed class OceanGlow : IDisposable
             // Size grows 1.2% per metre of depth, counting at most 60 m, so the largest factor is
             // 1.72.
             var size = (.075f + .1f * randomOffset) * (1f + Mathf.Min(depth, 60f) * .012f);
-            var pulse = .5f + .5f * Mathf.Sin(age * 1.45f);
+            var pulse = .5f + .5f * Mathf.Sin(cycle * 1.45f);
             var submergedColor = Color.Lerp(SparkColor, SubmergedSparkColor, .25f + .3f * item);
             // This cue is 1 at the surface, about 0.66 at 10 m, and tends towards 0.26.
             var depthCue = .26f + .74f / (1f + .085f * depth);
@@ -318,18 +318,18 @@ internal sealed class OceanGlow : IDisposable
         {
             var seed = cellKey ^ ((i + 1u) * 0x9E3779B9u);
             var randomOffset = UnitHash(seed);
-            var age = now * (.6f + .45f * randomOffset) + 19f * randomOffset;
-            var lifeProgress = .5f + .5f * Mathf.Sin(age);
+            var cycle = now * (.6f + .45f * randomOffset) + 19f * randomOffset;
+            var flicker = .5f + .5f * Mathf.Sin(cycle);
             // Each i gets its own third of the 0.3–7 m band. The highest case, with i = 2 and both
             // random terms at 1, lands exactly on MaxSparkHeight.
-            var height = .3f + (MaxSparkHeight - .3f) * ((i + .06f + .68f * randomOffset + .26f * lifeProgress) / 3f);
+            var height = .3f + (MaxSparkHeight - .3f) * ((i + .06f + .68f * randomOffset + .26f * flicker) / 3f);
             var position = point + new Vector3(
-                3.5f * (UnitHash(seed ^ 0x27D4EB2Fu) - .5f) + .9f * Mathf.Cos(age),
+                3.5f * (UnitHash(seed ^ 0x27D4EB2Fu) - .5f) + .9f * Mathf.Cos(cycle),
                 height,
-                3.5f * (UnitHash(seed ^ 0x85EBCA6Bu) - .5f) + .9f * Mathf.Sin(age));
+                3.5f * (UnitHash(seed ^ 0x85EBCA6Bu) - .5f) + .9f * Mathf.Sin(cycle));
             var size = .03f + .07f * randomOffset;
-            var opacity = .5f + .5f * Mathf.Sin(2.1f * age);
-            AddQuad(position, sparkUp * size, sparkRight * size, SparkColor, intensity * (.08f + .56f * opacity * opacity));
+            var breath = .5f + .5f * Mathf.Sin(2.1f * cycle);
+            AddQuad(position, sparkUp * size, sparkRight * size, SparkColor, intensity * (.08f + .56f * breath * breath));
         }
     }
 
@@ -375,41 +375,41 @@ internal sealed class OceanGlow : IDisposable
         var depth = surfaceHeight - point.y;
         var refraction = point;
         refraction.y = surfaceHeight - depth * .75f;
-        var world = refraction - cameraPosition;
-        if (world.y >= -.01f)
+        var ray = refraction - cameraPosition;
+        if (ray.y >= -.01f)
         {
             return;
         }
         var waterPlane = surfaceHeight;
-        Vector3 bubble = point;
+        Vector3 surfacePoint = point;
         var distanceScale = 0f;
         // Each pass meets the ray with a flat plane, reads the wave height there and uses it as
         // the next plane, settling onto the moving surface. A scale outside (0.015, 1) means the
         // crossing is behind the camera or beyond the point.
         for (var pass = 0; pass < 3; ++pass)
         {
-            distanceScale = (waterPlane - cameraPosition.y) / world.y;
+            distanceScale = (waterPlane - cameraPosition.y) / ray.y;
             if (distanceScale <= .015f || distanceScale >= 1f)
             {
                 return;
             }
-            bubble = cameraPosition + world * distanceScale;
-            if (!PlaceOnWater(ref bubble))
+            surfacePoint = cameraPosition + ray * distanceScale;
+            if (!PlaceOnWater(ref surfacePoint))
             {
                 return;
             }
-            waterPlane = bubble.y;
+            waterPlane = surfacePoint.y;
         }
         // Shrinking by the ray fraction keeps the spark's size as seen from the camera.
         var apparentSize = size * distanceScale;
-        bubble.y += .14f + apparentSize;
-        var distance = world.magnitude;
+        surfacePoint.y += .14f + apparentSize;
+        var distance = ray.magnitude;
         // Opacity drops by up to 48% between 38 m and 125 m.
         opacity *= 1f - Mathf.InverseLerp(38f, 125f, distance) * .48f;
         // A soft halo at 2.4× size and a third of the opacity, drawn under the core.
-        AddQuad(bubble, sparkUp * (apparentSize * 2.4f), sparkRight * (apparentSize * 2.4f), tint, opacity * .33f);
+        AddQuad(surfacePoint, sparkUp * (apparentSize * 2.4f), sparkRight * (apparentSize * 2.4f), tint, opacity * .33f);
         AddQuad(
-            bubble,
+            surfacePoint,
             sparkUp * apparentSize,
             sparkRight * apparentSize,
             Color.Lerp(tint, SparkColor, .4f),
@@ -541,7 +541,7 @@ internal sealed class AzureWaterTint
     private static readonly int Shallow = Shader.PropertyToID("_ColorBottomShallow");
     private static readonly int Deep = Shader.PropertyToID("_ColorBottom");
     private float nextUpdate;
-    private int update;
+    private int updateCount;
 
     public void Draw(Color tint, float intensity)
     {
@@ -553,7 +553,7 @@ internal sealed class AzureWaterTint
         }
         nextUpdate = Time.unscaledTime + .12f;
         // Tiles not stamped with this counter during the pass are restored and dropped.
-        ++update;
+        ++updateCount;
         var strength = Mathf.Clamp01(intensity * .82f);
         foreach (var water in WaterVolume.Instances)
         {
@@ -587,7 +587,7 @@ internal sealed class AzureWaterTint
                 tile.Deep = GetColor(tile, Deep);
                 tiles[renderer] = tile;
             }
-            tile.LastSeen = update;
+            tile.LastSeen = updateCount;
             // Reads the current block so properties set by others are kept. Only the four colours
             // are replaced.
             renderer.GetPropertyBlock(working);
@@ -600,7 +600,7 @@ internal sealed class AzureWaterTint
         removed.Clear();
         foreach (var entry in tiles)
         {
-            if (!entry.Key || entry.Value.LastSeen != update)
+            if (!entry.Key || entry.Value.LastSeen != updateCount)
             {
                 Restore(entry.Key, entry.Value);
                 removed.Add(entry.Key);
@@ -751,7 +751,7 @@ internal sealed class AzureWake
             var random = ++serial * 0x9E3779B9u;
             var outward = OceanGlow.UnitHash(random);
             var lengthwise = OceanGlow.UnitHash(random ^ 0x85EBCA6Bu);
-            var prismatic = OceanGlow.UnitHash(random ^ 0x27D4EB2Fu);
+            var timing = OceanGlow.UnitHash(random ^ 0x27D4EB2Fu);
             sparks.Add(new Spark
             {
                 Origin = point + side * (beam * (.22f + .48f * outward))
@@ -759,10 +759,10 @@ internal sealed class AzureWake
                 Drift = side * (Spacing + .26f * Mathf.Min(speed, 5f)) * (.44f + .86f * outward)
                     + forward * ((lengthwise - .33f) * .46f),
                 Born = now,
-                Lifetime = 3.4f + 4.8f * prismatic,
+                Lifetime = 3.4f + 4.8f * timing,
                 Size = .075f + .16f * lengthwise * lengthwise,
                 Brightness = strength * (.25f + .65f * outward),
-                Phase = prismatic
+                Phase = timing
             });
         }
     }
