@@ -416,11 +416,11 @@ namespace OceanPhenomena
                     + (index % 3u) * (Mathf.PI * 2f / 3f) + phaseOffset);
                 Vector3 outward = new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle));
                 Vector3 flowTangent = new Vector3(-outward.z, 0f, outward.x) * spin;
-                float angularVelocity = Radius * (startRadius - 0.08f) / lifetime;
-                float slopeScale = (1.9f + angularVelocity * 11f / Radius) / 3f;
+                float inwardSpeed = Radius * (startRadius - 0.08f) / lifetime;
+                float slopeScale = (1.9f + inwardSpeed * 11f / Radius) / 3f;
                 // Tangential speed is radius × the angle's rate of change and inward speed is
-                // angularVelocity, so direction follows each streak's actual path.
-                Vector3 direction = (flowTangent * (radius * slopeScale) - outward * angularVelocity)
+                // inwardSpeed, so direction follows each streak's actual path.
+                Vector3 direction = (flowTangent * (radius * slopeScale) - outward * inwardSpeed)
                     .normalized;
                 Vector3 across = new Vector3(-direction.z, 0f, direction.x);
                 float width = Mathf.Lerp(0.95f, 3.7f, scale) * Mathf.Lerp(1f, 0.48f, life);
@@ -433,10 +433,10 @@ namespace OceanPhenomena
                 for (int segment = 0; segment < 5; segment++)
                 {
                     float segmentLife = segment * 0.25f;
-                    Vector3 local = center + outward * radius + direction * ((segmentLife - 0.5f) * width);
+                    Vector3 segmentCenter = center + outward * radius + direction * ((segmentLife - 0.5f) * width);
                     float taper = Mathf.Max(0.18f, Mathf.Sin(segmentLife * Mathf.PI));
-                    Vector3 left = local - across * (thickness * taper * 0.5f);
-                    Vector3 right = local + across * (thickness * taper * 0.5f);
+                    Vector3 left = segmentCenter - across * (thickness * taper * 0.5f);
+                    Vector3 right = segmentCenter + across * (thickness * taper * 0.5f);
                     // A segment with an edge off every held tile breaks the strip, so no quad
                     // bridges the gap.
                     if (!PlaceFoam(ref left, center, depth, age, spin, strength)

@@ -231,17 +231,17 @@ namespace OceanPhenomena
                 // shortens.
                 Vector3 radialDirection = relative / Mathf.Max(2f, distance);
                 Vector3 tangent = new Vector3(-radialDirection.z, 0f, radialDirection.x);
-                // edge is strength at the centre and zero at CurrentRadius. At 19 m it is 0.5 ×
+                // proximity is strength at the centre and zero at CurrentRadius. At 19 m it is 0.5 ×
                 // strength.
-                float edge = strength * Mathf.SmoothStep(0f, 1f, 1f - distance / CurrentRadius);
+                float proximity = strength * Mathf.SmoothStep(0f, 1f, 1f - distance / CurrentRadius);
                 // The target is 3–7 m/s inward plus 3–6 m/s around in the spin direction. The
                 // correction ignores vertical speed and is capped at 12 m/s² before scaling by
-                // edge.
-                Vector3 targetVelocity = -radialDirection * (3f + 4f * edge)
-                    + tangent * (spin * (3f + 3f * edge));
+                // proximity.
+                Vector3 targetVelocity = -radialDirection * (3f + 4f * proximity)
+                    + tangent * (spin * (3f + 3f * proximity));
                 Vector3 velocity = body.linearVelocity;
                 velocity.y = 0f;
-                body.AddForce(Vector3.ClampMagnitude((targetVelocity - velocity) * 1.65f, 12f) * edge,
+                body.AddForce(Vector3.ClampMagnitude((targetVelocity - velocity) * 1.65f, 12f) * proximity,
                     ForceMode.Acceleration);
             }
         }
@@ -269,14 +269,14 @@ namespace OceanPhenomena
                 {
                     float angle = sample * (Mathf.PI * 2f / 12f);
                     Vector3 offset = new Vector3(Mathf.Cos(angle) * radius, 0f, Mathf.Sin(angle) * radius);
-                    float local = center.y - generator.GetHeight(center + offset) - SeabedClearance;
-                    if (local < required * MinimumDepth || local < 0f)
+                    float clearance = center.y - generator.GetHeight(center + offset) - SeabedClearance;
+                    if (clearance < required * MinimumDepth || clearance < 0f)
                     {
                         return 0f;
                     }
                     if (required > 0f)
                     {
-                        available = Mathf.Min(available, local / required);
+                        available = Mathf.Min(available, clearance / required);
                     }
                 }
             }
@@ -305,12 +305,12 @@ namespace OceanPhenomena
             Vector3 relative = whirlpool.HorizontalOffset(__0);
             float nativeWeight = WhirlpoolSurface.StockWaveWeight(relative.sqrMagnitude,
                 whirlpool.strength);
-            float change = WhirlpoolSurface.Displacement(relative,
+            float displacement = WhirlpoolSurface.Displacement(relative,
                 whirlpool.depth * whirlpool.strength, Time.time - whirlpool.started, whirlpool.spin);
             // Same blend as the deformed mesh: the stock wave scaled by nativeWeight around the
             // base level, minus the funnel.
             __result = Mathf.Lerp(WhirlpoolSurface.BaseLevel(__instance), __result, nativeWeight)
-                - change;
+                - displacement;
         }
 
         /// <summary>

@@ -60,27 +60,27 @@ namespace OceanPhenomena
             // Inside radiusSquared 415.52 the stock wave keeps 1 - strength of its height, rising
             // smoothly to full at Radius² = 784. With strength 1 the wave is fully flattened
             // inside.
-            float into = Mathf.InverseLerp(415.52f, Radius * Radius, radiusSquared);
-            return 1f - strength * (1f - Mathf.SmoothStep(0f, 1f, into));
+            float fade = Mathf.InverseLerp(415.52f, Radius * Radius, radiusSquared);
+            return 1f - strength * (1f - Mathf.SmoothStep(0f, 1f, fade));
         }
         public static float Depression(float distanceSquared, float depth)
         {
             // Quartic falloff. At 14 m, 1 - 196/784 = .75 and .75⁴ ≈ .32, so a 12 m funnel is
             // about 3.8 m deep there.
-            float center = Mathf.Clamp01(1f - distanceSquared / (Radius * Radius));
-            return depth * center * center * center * center;
+            float fade = Mathf.Clamp01(1f - distanceSquared / (Radius * Radius));
+            return depth * fade * fade * fade * fade;
         }
         public static float Displacement(Vector3 offset, float depth, float age, float spin)
         {
             float distanceSquared = offset.x * offset.x + offset.z * offset.z;
             if (distanceSquared >= Radius * Radius) return 0f;
-            float distance = Mathf.Sqrt(distanceSquared) / Radius;
+            float radial = Mathf.Sqrt(distanceSquared) / Radius;
             float angle = Mathf.Atan2(offset.z, offset.x) * spin;
             // sin² is zero at the centre and at the rim, so the ripple term never creates a step
             // at either end.
-            float edge = Mathf.Sin(distance * Mathf.PI); edge *= edge;
-            float spiralPhase = angle * 3f + distance * 11f - age * 1.9f;
-            float arm = distance * 19f + age * 2.9f;
+            float edge = Mathf.Sin(radial * Mathf.PI); edge *= edge;
+            float spiralPhase = angle * 3f + radial * 11f - age * 1.9f;
+            float arm = radial * 19f + age * 2.9f;
             float spiral = Mathf.Sin(spiralPhase) * (.72f + .28f * Mathf.Cos(arm));
             float cap = Mathf.Sin(spiralPhase * 2f + arm) * .18f;
             return Depression(distanceSquared, depth) +
@@ -93,16 +93,16 @@ namespace OceanPhenomena
         public bool DrawWater(Vector3 center, float depth, float age = 0f, float spin = 1f,
             float strength = 0f)
         {
-            bool changed = false;
+            bool centered = false;
             foreach (Tile tile in tiles.Values) tile.Seen = false;
             foreach (WaterVolume volume in WaterVolume.Instances)
             {
                 if (!volume || !volume.isActiveAndEnabled || volume.GetLiquidType() != LiquidType.Water || !volume.m_useGlobalWind) continue;
-                MeshRenderer rendererRef = volume.m_waterSurface;
-                if (!rendererRef) continue;
-                var filter = rendererRef.GetComponent<MeshFilter>();
+                MeshRenderer renderer = volume.m_waterSurface;
+                if (!renderer) continue;
+                var filter = renderer.GetComponent<MeshFilter>();
                 if (!filter || !filter.sharedMesh) continue;
-                tiles.TryGetValue(rendererRef, out var existing);
+                tiles.TryGetValue(renderer, out var existing);
                 // If the filter already shows our deformed copy, the stored source is the real
                 // mesh. Otherwise the copy would be copied again and the displacement would
                 // compound.
@@ -119,7 +119,7 @@ namespace OceanPhenomena
                 if (existing != null && filter.sharedMesh != existing.Surface)
                 {
                     Remove(existing);
-                    tiles.Remove(rendererRef);
+                    tiles.Remove(renderer);
                     existing = null;
                 }
                 if (existing == null)
@@ -127,22 +127,22 @@ namespace OceanPhenomena
                     existing = Create(filter, source, geometry, bounds);
                     if (existing == null) continue;
                     existing.Volume = volume;
-                    existing.Renderer = rendererRef;
+                    existing.Renderer = renderer;
                     existing.OriginalProperties = new MaterialPropertyBlock();
-                    rendererRef.GetPropertyBlock(existing.OriginalProperties);
-                    rendererRef.GetPropertyBlock(working);
+                    renderer.GetPropertyBlock(existing.OriginalProperties);
+                    renderer.GetPropertyBlock(working);
                     // The shader's global wind is switched off here because the CPU bakes the
                     // stock wave into the vertices below. This is why only volumes with
                     // m_useGlobalWind are taken.
                     working.SetFloat(GlobalWind, 0f);
-                    rendererRef.SetPropertyBlock(working);
-                    tiles.Add(rendererRef, existing);
+                    renderer.SetPropertyBlock(working);
+                    tiles.Add(renderer, existing);
                 }
                 existing.Seen = true;
                 existing.WorldBounds = bounds;
                 // This is true only when the tile's XZ bounds contain the centre. DrawWater
                 // returns false when no loaded tile holds the centre, and that clears everything.
-                changed |= x == 0f && z == 0f;
+                centered |= x == 0f && z == 0f;
                 // Local down keeps displacement in world metres even on scaled or rotated tile
                 // transforms.
                 Vector3 down = filter.transform.InverseTransformVector(Vector3.down);
@@ -150,13 +150,13 @@ namespace OceanPhenomena
                 for (int i = 0; i < existing.Flat.Length; ++i)
                 {
                     Vector3 point = toWorld.MultiplyPoint3x4(existing.Flat[i]);
-                    Vector3 local = point - center;
-                    float weight = StockWaveWeight(local.x * local.x + local.z * local.z, strength);
+                    Vector3 offset = point - center;
+                    float weight = StockWaveWeight(offset.x * offset.x + offset.z * offset.z, strength);
                     float nativeWave = NativeWave(volume, point, baseLevel, weight);
                     // Positive displacement moves the vertex along local down. The stock wave is
                     // subtracted, so it is raised by nativeWave and fades toward flat near the
                     // centre as weight drops.
-                    existing.Displaced[i] = existing.Flat[i] + down * (Displacement(local, depth, age, spin) - nativeWave);
+                    existing.Displaced[i] = existing.Flat[i] + down * (Displacement(offset, depth, age, spin) - nativeWave);
                 }
                 existing.Surface.vertices = existing.Displaced;
                 existing.Surface.RecalculateNormals();
@@ -165,10 +165,10 @@ namespace OceanPhenomena
             foreach (var entry in tiles)
                 if (!entry.Key || !entry.Value.Seen) { Remove(entry.Value); removed.Add(entry.Key); }
             foreach (var renderer in removed) tiles.Remove(renderer);
-            if (!changed) Clear();
+            if (!centered) Clear();
             else if (strength > 0f) DrawFoam(center, depth, age, spin, strength);
             else foamObject.SetActive(false);
-            return changed;
+            return centered;
         }
         public static float BaseLevel(WaterVolume volume)
         {
@@ -190,8 +190,8 @@ namespace OceanPhenomena
             Bounds world = new Bounds(toWorld.MultiplyPoint3x4(local.center), Vector3.zero);
             for (int i = 0; i < 8; ++i)
             {
-                Vector3 span = new Vector3((i & 1) == 0 ? local.min.x : local.max.x, (i & 2) == 0 ? local.min.y : local.max.y, (i & 4) == 0 ? local.min.z : local.max.z);
-                world.Encapsulate(toWorld.MultiplyPoint3x4(span));
+                Vector3 corner = new Vector3((i & 1) == 0 ? local.min.x : local.max.x, (i & 2) == 0 ? local.min.y : local.max.y, (i & 4) == 0 ? local.min.z : local.max.z);
+                world.Encapsulate(toWorld.MultiplyPoint3x4(corner));
             }
             return world;
         }
@@ -265,8 +265,8 @@ namespace OceanPhenomena
             // the list capacities.
             for (uint i = 0; i < 150; ++i)
             {
-                float seed = OceanGlow.UnitHash(i ^ 0xA341316Cu);
-                float cycle = Mathf.Lerp(6.5f, 10.5f, seed);
+                float scale = OceanGlow.UnitHash(i ^ 0xA341316Cu);
+                float cycle = Mathf.Lerp(6.5f, 10.5f, scale);
                 // Each parcel cycles over 6.5–10.5 s with a hashed phase, so the parcels do not
                 // pulse together. The hashes depend only on i, so each parcel keeps its identity
                 // from frame to frame.
@@ -284,26 +284,26 @@ namespace OceanPhenomena
                 Vector3 tangent = new Vector3(-outward.z, 0f, outward.x) * spin;
                 // Radial speed in m/s. With dθ/dt from the spiral equation, heading is the
                 // parcel's true motion, so streaks point along their path.
-                float consumedRadius = Radius * (outer - .08f) / cycle;
-                float spiralDangle = (1.9f + consumedRadius * 11f / Radius) / 3f;
-                Vector3 heading = (tangent * (radius * spiralDangle) - outward * consumedRadius).normalized;
+                float inwardSpeed = Radius * (outer - .08f) / cycle;
+                float spiralDangle = (1.9f + inwardSpeed * 11f / Radius) / 3f;
+                Vector3 heading = (tangent * (radius * spiralDangle) - outward * inwardSpeed).normalized;
                 Vector3 across = new Vector3(-heading.z, 0f, heading.x);
-                float length = Mathf.Lerp(.95f, 3.7f, seed) *
+                float length = Mathf.Lerp(.95f, 3.7f, scale) *
                     Mathf.Lerp(1f, .48f, parcelAge);
                 float width = Mathf.Lerp(.31f, 1.15f, OceanGlow.UnitHash(i ^ 0x9E3779B9u));
                 float alpha = strength * Mathf.Sin(parcelAge * Mathf.PI) *
-                    Mathf.Lerp(.5f, .94f, seed);
+                    Mathf.Lerp(.5f, .94f, scale);
                 int previousPair = -1;
                 const int sampleCount = 5;
                 for (int sampleIndex = 0; sampleIndex < sampleCount; ++sampleIndex)
                 {
                     float trailU = sampleIndex / (sampleCount - 1f);
-                    Vector3 detailedCenter = center + outward * radius +
+                    Vector3 segmentCenter = center + outward * radius +
                         heading * ((trailU - .5f) * length);
-                    float detailedWidth = Mathf.Max(.18f,
+                    float taper = Mathf.Max(.18f,
                         Mathf.Sin(trailU * Mathf.PI));
-                    Vector3 leftEdge = detailedCenter - across * (width * detailedWidth * .5f);
-                    Vector3 rightEdge = detailedCenter + across * (width * detailedWidth * .5f);
+                    Vector3 leftEdge = segmentCenter - across * (width * taper * .5f);
+                    Vector3 rightEdge = segmentCenter + across * (width * taper * .5f);
                     // A sample off every tile breaks the strip. Resetting previousPair stops a
                     // quad from bridging the gap.
                     if (!PlaceFoam(ref leftEdge, center, depth, age, spin, strength) ||
@@ -313,8 +313,8 @@ namespace OceanPhenomena
                     // Vertices are relative to the centre because the foam object is moved there.
                     foamVertices.Add(leftEdge - center);
                     foamVertices.Add(rightEdge - center);
-                    foamUvs.Add(new Vector2(trailU * .85f + seed, 0f));
-                    foamUvs.Add(new Vector2(trailU * .85f + seed, 1f));
+                    foamUvs.Add(new Vector2(trailU * .85f + scale, 0f));
+                    foamUvs.Add(new Vector2(trailU * .85f + scale, 1f));
                     Color32 piece = (Color32)new Color(.9f, .97f, .99f, alpha *
                         Mathf.Sin(trailU * Mathf.PI));
                     foamColors.Add(piece); foamColors.Add(piece);
@@ -340,18 +340,18 @@ namespace OceanPhenomena
         {
             foreach (Tile tile in tiles.Values)
             {
-                Bounds b = tile.WorldBounds;
-                if (point.x < b.min.x || point.x > b.max.x ||
-                    point.z < b.min.z || point.z > b.max.z)
+                Bounds bounds = tile.WorldBounds;
+                if (point.x < bounds.min.x || point.x > bounds.max.x ||
+                    point.z < bounds.min.z || point.z > bounds.max.z)
                     continue;
-                Vector3 local = point - center;
-                float weight = StockWaveWeight(local.x * local.x + local.z * local.z, strength);
+                Vector3 offset = point - center;
+                float weight = StockWaveWeight(offset.x * offset.x + offset.z * offset.z, strength);
                 float nativeWave = NativeWave(tile.Volume, point,
                     BaseLevel(tile.Volume), weight);
                 // Matches the water vertex height, lifted .18 m so the foam sits above the
                 // surface. The first tile whose XZ bounds contain the point wins.
-                point.y = b.center.y + nativeWave -
-                    Displacement(local, depth, age, spin) + .18f;
+                point.y = bounds.center.y + nativeWave -
+                    Displacement(offset, depth, age, spin) + .18f;
                 return true;
             }
             return false;
@@ -433,11 +433,11 @@ namespace OceanPhenomena
             strength = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(age / 5f)) *
                 Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((Duration - age) / 8f));
             samplingNativeWater = true;
-            bool changed;
+            bool drawn;
             // The funnel depth follows strength. finally clears the flag even if drawing throws.
-            try { changed = surface.DrawWater(center, depth * strength, age, spin, strength); }
+            try { drawn = surface.DrawWater(center, depth * strength, age, spin, strength); }
             finally { samplingNativeWater = false; }
-            if (!changed) { Stop(); return false; }
+            if (!drawn) { Stop(); return false; }
             // physical is checked again every frame, so the currents stop as soon as a peer
             // connects.
             physical = IsSolo();
@@ -471,8 +471,8 @@ namespace OceanPhenomena
         {
             if (current != this || strength <= 0f || !IsSolo() || world != ZNet.World)
                 return;
-            foreach (IMonoUpdater update in Ship.Instances)
-                if (update is Ship ship && ship && ship.IsOwner())
+            foreach (IMonoUpdater updater in Ship.Instances)
+                if (updater is Ship ship && ship && ship.IsOwner())
                 {
                     Vector3 offset = HorizontalOffset(ship.transform.position);
                     float sqrDistance = offset.sqrMagnitude;
@@ -484,13 +484,13 @@ namespace OceanPhenomena
                     float distance = Mathf.Sqrt(sqrDistance);
                     // offset points from the centre to the ship. The divisor floor of 2 m keeps
                     // the pull finite near the eye.
-                    Vector3 inward = offset / Mathf.Max(2f, distance);
-                    Vector3 tangent = new Vector3(-inward.z, 0f, inward.x);
+                    Vector3 radialDirection = offset / Mathf.Max(2f, distance);
+                    Vector3 tangent = new Vector3(-radialDirection.z, 0f, radialDirection.x);
                     float proximity = strength *
                         Mathf.SmoothStep(0f, 1f, 1f - distance / CurrentRadius);
                     // Target speed is 3–7 m/s toward the centre plus 3–6 m/s around it. At 19 m
                     // with full strength, proximity is .5, giving 5 and 4.5 m/s.
-                    Vector3 target = -inward * (3f + 4f * proximity) +
+                    Vector3 target = -radialDirection * (3f + 4f * proximity) +
                         tangent * (spin * (3f + 3f * proximity));
                     Vector3 velocity = body.linearVelocity; velocity.y = 0f;
                     // Steers the horizontal velocity toward the target, capped at 12 m/s² and
@@ -521,7 +521,7 @@ namespace OceanPhenomena
             Stop();
             // Prefer the spot just ahead of the ship or player, then to either
             // side, as long as the water is deep enough for a funnel.
-            List<(Vector3 point, float depth, float score, int angle)> candidates =
+            List<(Vector3 point, float depth, float score, int side)> candidates =
                 new List<(Vector3, float, float, int)>();
             foreach (float distance in PlacementDistances)
             {
@@ -530,10 +530,10 @@ namespace OceanPhenomena
                 // preferred distance and heading.
                 for (int step = 0; step < 12; ++step)
                 {
-                    // The angle sequence is 0, 1, -1, 2, -2, … 6, which at 30° steps ends directly
+                    // The side sequence is 0, 1, -1, 2, -2, … 6, which at 30° steps ends directly
                     // behind, taken once.
-                    int angle = ((step + 1) / 2) * (step % 2 == 0 ? -1 : 1);
-                    Vector3 direction = Quaternion.Euler(0f, angle * 30f, 0f) * forward;
+                    int side = ((step + 1) / 2) * (step % 2 == 0 ? -1 : 1);
+                    Vector3 direction = Quaternion.Euler(0f, side * 30f, 0f) * forward;
                     Vector3 point = anchor.position + direction * distance;
                     point.y = zones.m_waterLevel;
                     float available = GetAvailableDepth(generator, point);
@@ -542,8 +542,8 @@ namespace OceanPhenomena
                     // scores 10 - 1.89 - .76 = 7.35.
                     float score = available -
                         Mathf.Abs(distance - 62f) * .045f -
-                        Mathf.Abs(angle) * .38f;
-                    candidates.Add((point, available, score, angle));
+                        Mathf.Abs(side) * .38f;
+                    candidates.Add((point, available, score, side));
                 }
             }
             candidates.Sort((first, second) => second.score.CompareTo(first.score));
@@ -561,13 +561,13 @@ namespace OceanPhenomena
                     spin = UnityEngine.Random.value < .5f ? 1f : -1f;
                     world = ZNet.World;
                     current = this;
-                    string bearing = candidate.angle == 0 ? "ahead" :
-                        Mathf.Abs(candidate.angle) == 6 ? "behind" :
-                        $"{Mathf.Abs(candidate.angle) * 30} degrees {(candidate.angle > 0 ? "right" : "left")}";
+                    string bearing = candidate.side == 0 ? "ahead" :
+                        Mathf.Abs(candidate.side) == 6 ? "behind" :
+                        $"{Mathf.Abs(candidate.side) * 30} degrees {(candidate.side > 0 ? "right" : "left")}";
                     // center is already set, so this is the distance from the anchor to the new
                     // whirlpool.
-                    int offset = Mathf.RoundToInt(HorizontalOffset(anchor.position).magnitude);
-                    string result = $"Whirlpool {offset} m {bearing}. Funnel depth: {depth:0.#} m.";
+                    int distance = Mathf.RoundToInt(HorizontalOffset(anchor.position).magnitude);
+                    string result = $"Whirlpool {distance} m {bearing}. Funnel depth: {depth:0.#} m.";
                     args.Context.AddString(IsSolo() ? result :
                         result + " Visual preview in multiplayer.");
                     return;
@@ -587,21 +587,21 @@ namespace OceanPhenomena
             {
                 // This equals the sin² edge factor in Displacement. The .19 factor covers its
                 // largest ripple, .16 × (1 + .18).
-                float age = Mathf.Sin(radius / WhirlpoolSurface.Radius * Mathf.PI);
-                float field = WhirlpoolSurface.Depression(radius * radius, 1f) +
-                    .19f * age * age;
+                float edge = Mathf.Sin(radius / WhirlpoolSurface.Radius * Mathf.PI);
+                float required = WhirlpoolSurface.Depression(radius * radius, 1f) +
+                    .19f * edge * edge;
                 for (int step = 0; step < 12; ++step)
                 {
                     float angle = step * (Mathf.PI * 2f / 12f);
                     Vector3 offset = new Vector3(Mathf.Cos(angle) * radius, 0f,
                         Mathf.Sin(angle) * radius);
-                    float ocean = center.y - generator.GetHeight(center + offset) -
+                    float clearance = center.y - generator.GetHeight(center + offset) -
                         SeabedClearance;
                     // A ring point whose water cannot hold a 4 m funnel rejects the site.
-                    // Otherwise depth is limited to what that point allows: at 8 m, field ≈ .83,
+                    // Otherwise depth is limited to what that point allows: at 8 m, required ≈ .83,
                     // so 9 m of water caps the depth near 10.9 m.
-                    if (ocean < field * MinimumDepth || ocean < 0f) return 0f;
-                    if (field > 0f) available = Mathf.Min(available, ocean / field);
+                    if (clearance < required * MinimumDepth || clearance < 0f) return 0f;
+                    if (required > 0f) available = Mathf.Min(available, clearance / required);
                 }
             }
             return available;
