@@ -326,8 +326,8 @@ namespace OceanPhenomena
             double shipSample = OceanGlow.UnitHash(key ^ 2654435769u);
             // The ship strike lands between 20 s after the start and 20 s before the end. It
             // happens only if the storm outlasts 40 s and the 8% roll succeeds.
-            double spared = now + 20 + (expires - now - 40) * OceanGlow.UnitHash(key ^ 668265263u);
-            shipStrike = expires - now > 40 && shipSample < ShipStrikeChance ? spared : double.PositiveInfinity;
+            double shipStrikeTime = now + 20 + (expires - now - 40) * OceanGlow.UnitHash(key ^ 668265263u);
+            shipStrike = expires - now > 40 && shipSample < ShipStrikeChance ? shipStrikeTime : double.PositiveInfinity;
         }
 
         void RunCommand(Terminal.ConsoleEventArgs args)

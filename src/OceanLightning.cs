@@ -125,10 +125,10 @@ namespace OceanPhenomena
       nextStrikeIndex++;
       // Each strike time is hashed from the seed and the index, so the schedule can be replayed
       // from the seed alone.
-      uint index = stormSeed ^ unchecked((uint)(nextStrikeIndex * -1640531527));
+      uint hash = stormSeed ^ unchecked((uint)(nextStrikeIndex * -1640531527));
       // There is a 27% chance of a quick follow-up after 0.95–1.75 s; otherwise the gap is 2.5–5.5
       // s.
-      float interval = OceanGlow.UnitHash(index ^ 0x27D4EB2Fu) < 0.27f ? 0.95f + 0.8f * OceanGlow.UnitHash(index ^ 0x85EBCA6Bu) : 2.5f + 3.0f * OceanGlow.UnitHash(index ^ 0xB5297A4Du);
+      float interval = OceanGlow.UnitHash(hash ^ 0x27D4EB2Fu) < 0.27f ? 0.95f + 0.8f * OceanGlow.UnitHash(hash ^ 0x85EBCA6Bu) : 2.5f + 3.0f * OceanGlow.UnitHash(hash ^ 0xB5297A4Du);
       nextStrike += interval;
     }
 
@@ -214,16 +214,16 @@ namespace OceanPhenomena
       WorldGenerator generator = WorldGenerator.instance; if (generator == null) return false;
       for (int attempt = 0; attempt < 12; attempt++)
       {
-        uint index = unchecked(stormSeed ^ (uint)(strikeIndex * -2048144789) ^ (uint)(attempt * -1028477387));
+        uint hash = unchecked(stormSeed ^ (uint)(strikeIndex * -2048144789) ^ (uint)(attempt * -1028477387));
         // 65% of strikes land 22–48 m away, the rest 48–125 m.
-        float distance = OceanGlow.UnitHash(index) < 0.65f ? 22.0f + 26.0f * OceanGlow.UnitHash(index ^ 0x27D4EB2Fu) : 48.0f + 77.0f * OceanGlow.UnitHash(index ^ 0x9E3779B9u);
-        float angle = OceanGlow.UnitHash(index ^ 0xB5297A4Du) * (float)Math.PI * 2.0f;
+        float distance = OceanGlow.UnitHash(hash) < 0.65f ? 22.0f + 26.0f * OceanGlow.UnitHash(hash ^ 0x27D4EB2Fu) : 48.0f + 77.0f * OceanGlow.UnitHash(hash ^ 0x9E3779B9u);
+        float angle = OceanGlow.UnitHash(hash ^ 0xB5297A4Du) * (float)Math.PI * 2.0f;
         Vector3 point = origin + new Vector3(Mathf.Cos(angle) * distance, 0.0f, Mathf.Sin(angle) * distance); point.y = seaLevel;
         // Points within 3 m of land are rejected, as are points with no water volume or with water
         // more than 7 m below sea level. After 12 misses no strike is drawn.
         if (generator.GetHeight(point) > seaLevel - 3.0f) continue;
         WaterVolume volume = null; float level = Floating.GetWaterLevel(point, ref volume); if (!volume || level < seaLevel - 7.0f) continue;
-        point.y = level; Strike(point, index); return true;
+        point.y = level; Strike(point, hash); return true;
       }
       return false;
     }
@@ -321,8 +321,8 @@ namespace OceanPhenomena
       stormSeed = key; nextStrike = now + 12.0; nextStrikeIndex = 0;
       // The ship hit falls between now+20 and expires-20. For a 300 s storm that is 20–280 s in,
       // and storms of 40 s or less get none.
-      double shipDelay = now + 20.0 + (expires - now - 40.0) * OceanGlow.UnitHash(key ^ 0x27D4EB2Fu);
-      shipStrike = !targetShip.IsNone() && expires - now > 40.0 && OceanGlow.UnitHash(key ^ 0x9E3779B9u) < ShipStrikeChance ? shipDelay : double.PositiveInfinity;
+      double shipStrikeTime = now + 20.0 + (expires - now - 40.0) * OceanGlow.UnitHash(key ^ 0x27D4EB2Fu);
+      shipStrike = !targetShip.IsNone() && expires - now > 40.0 && OceanGlow.UnitHash(key ^ 0x9E3779B9u) < ShipStrikeChance ? shipStrikeTime : double.PositiveInfinity;
     }
 
     private void RunCommand(Terminal.ConsoleEventArgs args)

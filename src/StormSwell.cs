@@ -38,17 +38,17 @@ namespace OceanPhenomena
       {
         if (!volume || !volume.isActiveAndEnabled || !volume.m_useGlobalWind || !volume.m_waterSurface || Mathf.Abs(volume.transform.position.y + volume.m_surfaceOffset - level) > 1.0f) continue;
         MeshFilter filter = volume.m_waterSurface.GetComponent<MeshFilter>(); if (!filter || !filter.sharedMesh) continue;
-        Tile existing;
-        tiles.TryGetValue(filter, out existing);
+        Tile tile;
+        tiles.TryGetValue(filter, out tile);
         // If the filter's mesh was replaced by something else, the tile is dropped and rebuilt.
-        if (existing != null && filter.sharedMesh != existing.Mesh) { Release(filter, existing); tiles.Remove(filter); existing = null; }
-        Mesh source = existing != null ? existing.Original : filter.sharedMesh; if (!source || source.subMeshCount == 0) continue;
-        Bounds localBounds = existing != null ? existing.Geometry : WhirlpoolSurface.GetGeometryBounds(source);
+        if (tile != null && filter.sharedMesh != tile.Mesh) { Release(filter, tile); tiles.Remove(filter); tile = null; }
+        Mesh source = tile != null ? tile.Original : filter.sharedMesh; if (!source || source.subMeshCount == 0) continue;
+        Bounds localBounds = tile != null ? tile.Geometry : WhirlpoolSurface.GetGeometryBounds(source);
         Matrix4x4 model = filter.transform.localToWorldMatrix; Bounds worldBounds = WhirlpoolSurface.WorldBounds(localBounds, model);
-        float horizontalGap = Mathf.Clamp(center.x, worldBounds.min.x, worldBounds.max.x) - center.x;
-        float traversalGap = Mathf.Clamp(center.z, worldBounds.min.z, worldBounds.max.z) - center.z;
-        if (horizontalGap * horizontalGap + traversalGap * traversalGap >= Range * Range) continue;
-        if (existing == null)
+        float dx = Mathf.Clamp(center.x, worldBounds.min.x, worldBounds.max.x) - center.x;
+        float dz = Mathf.Clamp(center.z, worldBounds.min.z, worldBounds.max.z) - center.z;
+        if (dx * dx + dz * dz >= Range * Range) continue;
+        if (tile == null)
         {
           // Only flat tiles between 4 m and 128 m on each side are deformed.
           if (worldBounds.size.x < 4.0f || worldBounds.size.z < 4.0f || worldBounds.size.x > 128.0f || worldBounds.size.z > 128.0f || worldBounds.size.y > 0.1f) continue;
@@ -61,15 +61,15 @@ namespace OceanPhenomena
           // strength × (4.6 + 1.8 + 0.325) ≈ 6.7 m.
           meshBounds.Encapsulate(localBounds.min - surfaceReach); meshBounds.Encapsulate(localBounds.max + surfaceReach);
           mesh.bounds = meshBounds;
-          Vector3[] vertices = mesh.vertices; existing = new Tile { Original = source, Mesh = mesh, Rest = vertices, Points = new Vector3[vertices.Length], Geometry = localBounds };
-          tiles.Add(filter, existing); filter.sharedMesh = mesh;
+          Vector3[] vertices = mesh.vertices; tile = new Tile { Original = source, Mesh = mesh, Rest = vertices, Points = new Vector3[vertices.Length], Geometry = localBounds };
+          tiles.Add(filter, tile); filter.sharedMesh = mesh;
         }
-        existing.Seen = true; Vector3 localUp = filter.transform.InverseTransformVector(Vector3.up);
-        for (int index = 0; index < existing.Rest.Length; index++) existing.Points[index] = existing.Rest[index] + localUp * Height(model.MultiplyPoint3x4(existing.Rest[index]));
+        tile.Seen = true; Vector3 localUp = filter.transform.InverseTransformVector(Vector3.up);
+        for (int index = 0; index < tile.Rest.Length; index++) tile.Points[index] = tile.Rest[index] + localUp * Height(model.MultiplyPoint3x4(tile.Rest[index]));
         // Keeps the widened bounds set at creation.
-        existing.Mesh.SetVertices(existing.Points, 0, existing.Points.Length, UnityEngine.Rendering.MeshUpdateFlags.DontRecalculateBounds);
+        tile.Mesh.SetVertices(tile.Points, 0, tile.Points.Length, UnityEngine.Rendering.MeshUpdateFlags.DontRecalculateBounds);
         // Normals are recalculated at most 30 times per second per tile.
-        if (Time.unscaledTime >= existing.NextNormalUpdate) { existing.Mesh.RecalculateNormals(); existing.NextNormalUpdate = Time.unscaledTime + NormalUpdateInterval; }
+        if (Time.unscaledTime >= tile.NextNormalUpdate) { tile.Mesh.RecalculateNormals(); tile.NextNormalUpdate = Time.unscaledTime + NormalUpdateInterval; }
       }
       unloaded.Clear();
       // Destroyed or unseen tiles are restored. Keys are collected first because the dictionary
