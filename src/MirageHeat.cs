@@ -57,8 +57,8 @@ namespace OceanPhenomena
                     // The first show uses at least 0.58 of the original rate and later calls at
                     // least 0.15, never more than the original. rates holds the values read at
                     // creation, so repeated calls don't compound.
-                    float load = Mathf.Clamp(intensity, wasInactive ? 0.58f : 0.15f, 1f);
-                    emission.rateOverTimeMultiplier = rates[group][index] * load;
+                    float rateScale = Mathf.Clamp(intensity, wasInactive ? 0.58f : 0.15f, 1f);
+                    emission.rateOverTimeMultiplier = rates[group][index] * rateScale;
                     if (wasInactive)
                     {
                         // Prewarms 15 seconds so the haze is already dense when it appears.

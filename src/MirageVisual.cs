@@ -288,9 +288,9 @@ namespace OceanPhenomena
             position.y = seaLevel;
             // Follows the local wave surface unless the reading is more than 8 below sea level.
             // The ship is then lowered 0.24 so the hull sits in the water.
-            float local = Floating.GetWaterLevel(position, ref water);
-            if (local > seaLevel - 8f)
-                position.y = local;
+            float waterLevel = Floating.GetWaterLevel(position, ref water);
+            if (waterLevel > seaLevel - 8f)
+                position.y = waterLevel;
             position.y -= 0.24f;
             Vector3 right = camera.transform.right;
             Vector3 up = camera.transform.up;
@@ -310,10 +310,10 @@ namespace OceanPhenomena
             bool night = EnvMan.IsNight();
             Color sharp = night ? new Color(0.30f, 0.42f, 0.49f) : new Color(0.18f, 0.26f, 0.29f);
             sharp = Color.Lerp(sharp, RenderSettings.fogColor, night ? 0.19f : 0.24f);
-            // At focus 0 only the sharp copy shows. At focus 1 only the blurred copies show, each
+            // At blurMix 0 only the sharp copy shows. At blurMix 1 only the blurred copies show, each
             // at most 0.16 alpha.
-            float focus = Mathf.SmoothStep(0f, 1f, blur);
-            sharp.a = strength * (night ? 0.42f : 0.53f) * (1f - focus);
+            float blurMix = Mathf.SmoothStep(0f, 1f, blur);
+            sharp.a = strength * (night ? 0.42f : 0.53f) * (1f - blurMix);
             sharpMaterial.color = sharp;
             Color sailColor = Color.Lerp(sharp, night ? new Color(0.56f, 0.69f, 0.74f) : new Color(0.69f, 0.76f, 0.74f), 0.61f);
             sailColor.a = sharp.a * 1.12f;
@@ -322,7 +322,7 @@ namespace OceanPhenomena
             copies[0].gameObject.SetActive(sharp.a > 0.008f);
 
             Color soft = sharp;
-            soft.a = strength * focus * 0.16f;
+            soft.a = strength * blurMix * 0.16f;
             blurredMaterial.color = soft;
             sailColor.a = soft.a;
             blurredSailMaterial.color = sailColor;
@@ -334,11 +334,11 @@ namespace OceanPhenomena
                 if (!visible)
                     continue;
                 // Copies are spaced by the golden angle (2.39996 rad) and turn slowly. The radius
-                // grows with focus and copy index, and the vertical spread is about half the
+                // grows with blurMix and copy index, and the vertical spread is about half the
                 // horizontal.
                 float angle = (i - 1) * 2.39996f + age * 0.38f;
-                float radius = (0.24f + 1.33f * focus) * (0.52f + 0.075f * i);
-                float heave = Mathf.Sin(age * 4f + i) * 0.14f * focus;
+                float radius = (0.24f + 1.33f * blurMix) * (0.52f + 0.075f * i);
+                float heave = Mathf.Sin(age * 4f + i) * 0.14f * blurMix;
                 Vector3 offset = right * (Mathf.Cos(angle) * radius + heave) + up * (Mathf.Sin(angle) * radius * 0.52f);
                 // The offset is scaled too, so the spread stays proportional to a shrunk ship.
                 copy.position = renderPosition + offset * scale;

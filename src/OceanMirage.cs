@@ -66,10 +66,10 @@ internal sealed class OceanMirage : IDisposable {
             // The first ship placement is tried at once, and later tries come every 5 s.
             nextShipAttempt = now;
         }
-        Vector3 appeared = ship ? ship.transform.position : player.transform.position;
-        appeared.y = seaLevel;
+        Vector3 seaPoint = ship ? ship.transform.position : player.transform.position;
+        seaPoint.y = seaLevel;
         heatIntensity = Mathf.MoveTowards(heatIntensity, 1f, Time.deltaTime * 1.25f);
-        heat.Draw(appeared, heatIntensity);
+        heat.Draw(seaPoint, heatIntensity);
         // Allows one ship per manual window, or one natural ship per in-game day.
         bool allowShip = manual ? !manualShipAttempted : lastNaturalShipDay != day;
         if (!shipActive && allowShip && now >= nextShipAttempt) {
@@ -90,7 +90,7 @@ internal sealed class OceanMirage : IDisposable {
 
         float elapsed = now - started;
         Vector3 shipPosition = origin + velocity * elapsed;
-        Vector3 horizontal = shipPosition - appeared;
+        Vector3 horizontal = shipPosition - seaPoint;
         horizontal.y = 0f;
         float actualDistance = visual.DistanceToHull(player.transform.position, shipPosition, velocity);
         // The closest distance only shrinks, so a ship the player once neared never sharpens
@@ -177,13 +177,13 @@ internal sealed class OceanMirage : IDisposable {
             // Fans out from the heading by yaw 0, 14, -14, 28, -28, 42 and -42 degrees, times
             // side.
             float yaw = side * ((attempt + 1) / 2) * 14f * (attempt % 2 == 0 ? -1f : 1f);
-            Vector3 rowDirection = Quaternion.Euler(0f, yaw, 0f) * heading;
-            Vector3 entry = observer + rowDirection * ShipDistance;
+            Vector3 direction = Quaternion.Euler(0f, yaw, 0f) * heading;
+            Vector3 entry = observer + direction * ShipDistance;
             entry.y = seaLevel;
             // Sails across the line of sight at 2.45 m/s while drifting toward the observer at
             // 0.32 m/s. Over 130 s that is about 318 m sideways and 42 m closer.
-            Vector3 motion = Vector3.Cross(Vector3.up, rowDirection) * (-side * SailingSpeed) -
-                rowDirection * 0.32f;
+            Vector3 motion = Vector3.Cross(Vector3.up, direction) * (-side * SailingSpeed) -
+                direction * 0.32f;
             if (ClearWater(generator, observer, entry, seaLevel, 18) &&
                     ClearWater(generator, entry, entry + motion * Lifetime, seaLevel, 21)) {
                 origin = entry;

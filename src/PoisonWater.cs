@@ -118,8 +118,8 @@ namespace OceanPhenomena
                 exposure = 0f;
                 return;
             }
-            float local = Floating.GetWaterLevel(new Vector3(position.x, seaLevel, position.z), ref water);
-            float above = position.y - local;
+            float waterLevel = Floating.GetWaterLevel(new Vector3(position.x, seaLevel, position.z), ref water);
+            float above = position.y - waterLevel;
             if (above < -1.8f || above > 7f)
             {
                 exposure = 0f;

@@ -71,9 +71,9 @@ void SoftPuff(Puff puff,Vector3 eye,Vector3 right,Vector3 up,Vector3 forward){
 			float u=x/6f,v=z/4f;Vector3 point=puff.Position+right*((2f*u-1f)*puff.Size.x)+up*((2f*v-1f)*puff.Size.y);
 			// Vertices within .37 to 1.9 above the sampled wave fade out, so the haze never cuts
 			// hard into a crest; those within .65 to 3.5 of the camera plane fade too.
-			float clearance=point.y-SampleWave(point-eyeOffset),hide=Mathf.SmoothStep(0f,1f,Mathf.InverseLerp(.37f,1.9f,clearance));
+			float clearance=point.y-SampleWave(point-eyeOffset),waveFade=Mathf.SmoothStep(0f,1f,Mathf.InverseLerp(.37f,1.9f,clearance));
 			float depth=Vector3.Dot(point-eye,forward),veil=Mathf.SmoothStep(0f,1f,Mathf.InverseLerp(.65f,3.5f,depth));
-			Color color=puff.Color;color.a*=hide*veil;int first=vertices.Count;vertices.Add(point);uv.Add(new Vector2(u,v));colors.Add(color);
+			Color color=puff.Color;color.a*=waveFade*veil;int first=vertices.Count;vertices.Add(point);uv.Add(new Vector2(u,v));colors.Add(color);
 			if(z==0||x==0){continue;}
 			// The 7-wide vertex rows make first-8, first-7 and first-1 the left-below, below and
 			// left neighbours, so the first row and column have no cell to close.

@@ -123,16 +123,16 @@ internal sealed class PoisonWaterVisual: IDisposable
             float h = OceanGlow.UnitHash(Key(seed, i));
             // A square-root radius with the golden angle spreads 196 puffs evenly over a disc of
             // radius 286. For example, i = 0 sits near 14.4 and i = 195 near 285.6.
-            float wedge = Mathf.Sqrt((i + 0.5f) / 196f) * 286f;
+            float distance = Mathf.Sqrt((i + 0.5f) / 196f) * 286f;
             float angle = i * 2.399963f + h * 0.13f;
-            var position = axis * (Mathf.Cos(angle) * wedge + 5f * Mathf.Sin(age * 0.12f + h * 13f))
-                           + side * (Mathf.Sin(angle) * wedge);
+            var position = axis * (Mathf.Cos(angle) * distance + 5f * Mathf.Sin(age * 0.12f + h * 13f))
+                           + side * (Mathf.Sin(angle) * distance);
             // Large puffs are invisible within 45 units of the eye and full beyond 96. The
             // detailed cell puffs below fade out over nearly the same band, so the two crossfade.
-            float upwind = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(45f, 96f, (position - eyeOffset).magnitude));
+            float farFade = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(45f, 96f, (position - eyeOffset).magnitude));
             position.y = 7f + 8f * h;
             var color = Color.Lerp(dark, light, h);
-            color.a = strength * upwind * (0.33f + 0.16f * h);
+            color.a = strength * farFade * (0.33f + 0.16f * h);
             mist.Add(new() {
                 Position = position,
                 Size = new(34f + 22f * h, 4.8f + 7f * h),
@@ -152,15 +152,15 @@ internal sealed class PoisonWaterVisual: IDisposable
                 position += axis * (2.7f * heave);
                 // Cells fade out between 272 and 306 units from center, matching the outer radius
                 // of the large puffs.
-                float distant = 1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(272f, 306f, position.magnitude));
-                float anchor = 1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(46f, 86f,
+                float edgeFade = 1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(272f, 306f, position.magnitude));
+                float nearFade = 1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(46f, 86f,
                     (position - eyeOffset).magnitude));
-                if (distant * anchor <= 0.01f) {
+                if (edgeFade * nearFade <= 0.01f) {
                     continue;
                 }
                 position.y = 1.9f + 3.6f * h + 0.48f * heave;
                 var color = Color.Lerp(dark, light, h);
-                color.a = strength * distant * anchor * (0.4f + 0.19f * h);
+                color.a = strength * edgeFade * nearFade * (0.4f + 0.19f * h);
                 mist.Add(new() {
                     Position = position,
                     Size = new(9.5f + 6.5f * h, 2.1f + 2.05f * h),
@@ -189,7 +189,7 @@ internal sealed class PoisonWaterVisual: IDisposable
     private void SoftPuff(Puff puff, Vector3 eye, Vector3 right, Vector3 up, Vector3 forward)
     {
         const int Columns = 7, Rows = 5;
-        const float FrostbiteHazeDepth = 0.37f;
+        const float MinimumClearance = 0.37f;
         var layer = triangles[Mist];
         for (int y = 0; y < Rows; y++) {
             for (int x = 0; x < Columns; x++) {
@@ -198,16 +198,16 @@ internal sealed class PoisonWaterVisual: IDisposable
                 var position = puff.Position
                                + right * ((2f * u - 1f) * puff.Size.x)
                                + up * ((2f * v - 1f) * puff.Size.y);
-                float offset = position.y - SampleWave(position - eyeOffset);
+                float clearance = position.y - SampleWave(position - eyeOffset);
                 // Alpha is 0 within 0.37 units above the local wave and full from 1.9 units up, so
                 // haze never cuts through crests.
-                float sky = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(FrostbiteHazeDepth, 1.9f, offset));
+                float waveFade = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(MinimumClearance, 1.9f, clearance));
                 float depth = Vector3.Dot(position - eye, forward);
                 // Full beyond 3.5 units in front of the camera and 0 nearer than 0.65. Points
                 // behind the camera have negative depth and vanish.
-                float starClear = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.65f, 3.5f, depth));
+                float cameraFade = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.65f, 3.5f, depth));
                 var color = puff.Color;
-                color.a *= sky * starClear;
+                color.a *= waveFade * cameraFade;
                 int first = vertices.Count;
                 vertices.Add(position);
                 uv.Add(new(u, v));
@@ -236,9 +236,9 @@ internal sealed class PoisonWaterVisual: IDisposable
         float column = Mathf.Clamp(point.x / WaterStep + (WaterGrid - 1) / 2f, 0f, WaterGrid - 1.001f);
         float row = Mathf.Clamp(point.z / WaterStep + (WaterGrid - 1) / 2f, 0f, WaterGrid - 1.001f);
         int left = Mathf.FloorToInt(column), lower = Mathf.FloorToInt(row);
-        float southToNorth = Mathf.Lerp(WaveAt(left, lower), WaveAt(left + 1, lower), column - left);
+        float bottom = Mathf.Lerp(WaveAt(left, lower), WaveAt(left + 1, lower), column - left);
         float top = Mathf.Lerp(WaveAt(left, lower + 1), WaveAt(left + 1, lower + 1), column - left);
-        return Mathf.Lerp(southToNorth, top, row - lower);
+        return Mathf.Lerp(bottom, top, row - lower);
     }
 
     private float WaveAt(int column, int row)
@@ -277,25 +277,25 @@ internal sealed class PoisonWaterVisual: IDisposable
 
                 float phase = Mathf.Repeat(age * (0.16f + 0.13f * randomPhase)
                               + OceanGlow.UnitHash(cell ^ 0x85EBCA6Bu), 1f);
-                for (int column = 0; column < 3; column++) {
-                    // Three bubbles per cell start 0.105 of a cycle apart. Each rises while local
+                for (int lane = 0; lane < 3; lane++) {
+                    // Three bubbles per cell start 0.105 of a cycle apart. Each rises while life
                     // is below 0.42, then spreads as a ring until 0.65, and is hidden for the rest
                     // of the cycle. A cycle lasts 1 / (0.16 + 0.13 * randomPhase) units of age,
                     // e.g. 6.25 at randomPhase 0.
-                    float local = Mathf.Repeat(phase + column * 0.105f, 1f);
-                    if (local >= 0.65f) {
+                    float life = Mathf.Repeat(phase + lane * 0.105f, 1f);
+                    if (life >= 0.65f) {
                         continue;
                     }
-                    float normal = Mathf.Clamp01(local / 0.42f);
-                    var point = position + side * ((column - 1) * (0.43f + randomPhase * 0.46f));
-                    if (local < 0.42f) {
-                        point.y += Mathf.Lerp(-0.24f, 0.68f + randomPhase * 0.32f, normal);
-                        float size = 0.13f + 0.13f * randomPhase + 0.09f * column;
+                    float rise = Mathf.Clamp01(life / 0.42f);
+                    var point = position + side * ((lane - 1) * (0.43f + randomPhase * 0.46f));
+                    if (life < 0.42f) {
+                        point.y += Mathf.Lerp(-0.24f, 0.68f + randomPhase * 0.32f, rise);
+                        float size = 0.13f + 0.13f * randomPhase + 0.09f * lane;
                         var color = new Color(0.68f, 0.7f, 0.36f,
-                            strength * Mathf.Sin(normal * Mathf.PI) * 0.78f);
+                            strength * Mathf.Sin(rise * Mathf.PI) * 0.78f);
                         Quad(point, right * size, up * size, color, Bubble);
                     } else {
-                        float burst = Mathf.InverseLerp(0.42f, 0.65f, local);
+                        float burst = Mathf.InverseLerp(0.42f, 0.65f, life);
                         float ringRadius = 0.24f + burst * (0.82f + 0.56f * randomPhase);
                         var color = new Color(0.64f, 0.65f, 0.39f,
                             strength * (1f - burst) * 0.55f);
