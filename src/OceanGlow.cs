@@ -46,7 +46,7 @@ internal sealed class OceanGlow : System.IDisposable
       {
         float fx = (x - 15.5f) / 15.5f, fy = (y - 15.5f) / 15.5f;
         float alpha = Mathf.Clamp01(1f - fx * fx - fy * fy);
-        pixels[y * 32 + x] = new((byte)255, (byte)255, (byte)255, (byte)(255 * alpha * alpha * alpha));
+        pixels[y * 32 + x] = new(255, 255, 255, (byte)(255 * alpha * alpha * alpha));
       }
     }
     texture.SetPixels32(pixels);

@@ -96,7 +96,6 @@ namespace OceanPhenomena
         }
       }
       if (!running) { return false; }
-      Vector3 strike = stormAnchor;
       Vector3 watchpoint = ship ? ship.transform.position : player.transform.position;
       // Ramps from 0 to 1 over the first 9 s and back to 0 over the last 9 s. Either side alone
       // forces silence and a flat sea at the edges.
@@ -116,7 +115,7 @@ namespace OceanPhenomena
       int strikesThisFrame = 0;
       while (now - nextStrike > 0.8 && nextStrike < end && strikesThisFrame++ < 160) AdvanceStrike();
       // At most one visible strike per frame.
-      if (now >= nextStrike && now - nextStrike <= 0.8 && nextStrike < end) { StrikeWater(strike, seaLevel, nextStrikeIndex); AdvanceStrike(); }
+      if (now >= nextStrike && now - nextStrike <= 0.8 && nextStrike < end) { StrikeWater(stormAnchor, seaLevel, nextStrikeIndex); AdvanceStrike(); }
       return true;
     }
 

@@ -370,7 +370,7 @@ internal sealed class PoisonWaterVisual: IDisposable
                     alpha = ring * ring * (kind == Ripple ? 0.84f : Mathf.Clamp01(0.69f + v * 0.48f));
                 }
                 // Texels are white, so the vertex colours alone set the tint.
-                pixels[y * 64 + x] = new((byte)255, (byte)255, (byte)255, (byte)(alpha * 255f));
+                pixels[y * 64 + x] = new(255, 255, 255, (byte)(alpha * 255f));
             }
         }
         texture.SetPixels32(pixels);

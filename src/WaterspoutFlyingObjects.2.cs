@@ -137,8 +137,7 @@ internal sealed class WaterspoutFlyingObjects
             child.transform.localPosition = prefab.transform.InverseTransformPoint(source.transform.position);
             child.transform.localRotation = Quaternion.Inverse(prefab.transform.rotation) * source.transform.rotation;
             child.transform.localScale = source.transform.lossyScale;
-            var copy = child.AddComponent<MeshFilter>();
-            copy.sharedMesh = mesh;
+            child.AddComponent<MeshFilter>().sharedMesh = mesh;
             var renderer = child.AddComponent<MeshRenderer>();
             renderer.sharedMaterials = source.sharedMaterials;
             renderer.shadowCastingMode = ShadowCastingMode.Off;
